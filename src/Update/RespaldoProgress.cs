@@ -5,13 +5,9 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
-using Launcher.Core.Files;
-using Launcher.Core.Hashing;
-using Launcher.Core.Legacy;
 using Launcher.Core.Net;
 using Launcher.Core.Protocol;
 using Launcher.Core.State;
-using Launcher.Core.Win;
 
 namespace Launcher.Core.Update
 {

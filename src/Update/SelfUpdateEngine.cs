@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using Launcher.Core.Files;
 using Launcher.Core.Net;
 using Launcher.Core.Protocol;
-using Launcher.Core.Win;
 
 namespace Launcher.Core.Update
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using Launcher.UI.Native;
 using Launcher.UI.Hosting;
 using Launcher.Core;
 using Launcher.Core.Lang;

@@ -1,0 +1,10 @@
+namespace Launcher.Core.Web
+{
+    /// <summary>De dónde salieron las noticias mostradas.</summary>
+    public enum NewsSource
+    {
+        None,
+        Remote,
+        Cache
+    }
+}
