@@ -114,10 +114,10 @@ namespace Launcher.Core.Net
         // ---- small fetch ---------------------------------------------------
 
         /// Fetch de recursos pequeños (manifests, indexes). No escribe ficheros.
-        public async Task<FetchResult> FetchAsync(Func<string, string> urlByMirror, CancellationToken ct, int? maxRounds = null)
+        public async Task<FetchResult> FetchAsync(Func<string, string> urlByMirror, CancellationToken ct, int? maxAttemptsOverride = null)
         {
             var result = new FetchResult { Status = FetchStatus.Failed };
-            int rounds = maxRounds ?? MaxRounds;
+            int rounds = maxAttemptsOverride ?? MaxRounds;
             for (int round = 0; round < rounds; round++)
             {
                 int notFound = 0;

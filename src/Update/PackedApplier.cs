@@ -177,10 +177,10 @@ namespace Launcher.Core.Update
                             // Only a 404 counts towards the refusal. Network errors are recorded
                             // without counting, and they still block the write later because any
                             // error leaves the package untouched.
-                            if (dex.Kind == DownloadError.NotFound)
+                            if (dex.Kind == DownloadErrorKind.NotFound)
                                 Interlocked.Increment(ref notFound);
                             _log?.Error(e.Path + ".gfb: " + dex.Message);
-                            errors.Add(new ApplyError(e, dex.Kind == DownloadError.NotFound
+                            errors.Add(new ApplyError(e, dex.Kind == DownloadErrorKind.NotFound
                                 ? ApplyErrorKind.DownloadNotFound : ApplyErrorKind.DownloadNetwork, dex.Message));
                             // A partial or failed download must not stay in the blocks folder,
                             // where it could be mistaken for a finished block.

@@ -329,7 +329,7 @@ namespace Launcher.Core.Update
                     {
                         await _http.DownloadToFileAsync(
                             m => _channel.BuildFileUrl(m, e.Path),
-                            bz2Path, expectedTotal: null,
+                            bz2Path, expectedSize: null,
                             progress: progress, ct: ct).ConfigureAwait(false);
                     }
                     catch (DownloadException dex)
