@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using Launcher.Core.Config;
 using Launcher.Core.Diag;
+using Launcher.Core.Lang;
+using Launcher.Core.Pkg;
+using Launcher.Core.Protocol;
 using Launcher.Core.State;
 using Launcher.Core.Update;
 
@@ -44,6 +49,8 @@ namespace Launcher.Core.Cli
                     case "pin": return Pin(o, paths, output);
                     case "update": return Update(o, paths, output, false);
                     case "selfupdate": return Update(o, paths, output, true);
+                    case "verify": return Verify(o, paths, output);
+                    case "blocks": return Blocks(o, paths, output);
                     default:
                         output.WriteLine("comando desconocido: " + o.Command + " (" + string.Join(", ", Commands) + ")");
                         return 2;
@@ -60,7 +67,7 @@ namespace Launcher.Core.Cli
         /// Una sesión de actualización sobre la carpeta del juego (o solo la autoactualización de este
         /// exe): imprime sus líneas de información y, con --verbose, los estados y el progreso.
         /// </summary>
-        private static int Update(CliOptions o, ClientPaths paths, TextWriter output, bool selfUpdateOnly)
+        private static int Update(CliOptions o, ClientPaths paths, TextWriter output, bool selfUpdateOnly, ISet<string> forceKeys = null)
         {
             LauncherPrefs prefs = LauncherPrefs.Load(paths.PrefsFile);
             var options = new UpdateSessionOptions
@@ -76,6 +83,7 @@ namespace Launcher.Core.Cli
                 DryRun = o.DryRun,
                 BypassMaintenance = o.BypassMaintenance,
                 SelfUpdateOnly = selfUpdateOnly,
+                ForceKeys = forceKeys,
                 SelfUpdate = selfUpdateOnly ? new SelfUpdateOptions
                 {
                     ExePath = Path.GetFullPath(Assembly.GetEntryAssembly()?.Location ?? paths.LauncherExeFile),
@@ -111,6 +119,140 @@ namespace Launcher.Core.Cli
             bool ok = r.State == SessionState.Ready || r.State == SessionState.UpToDate || r.State == SessionState.Planned;
             output.WriteLine("resultado: " + r.State + (ok ? string.Empty : " (" + r.ErrorCode + "): " + (r.Error ?? "?")));
             return ok ? 0 : r.ErrorCode == SessionErrorCode.Usage ? 2 : 1;
+        }
+
+        /// <summary>
+        /// Las dos capas como las verifica la ventana: lo suelto contra el manifiesto aplicado y las filas
+        /// de packed_manifest.txt contra pkg.idx. --deep lee además las entradas del paquete de las que
+        /// depende lo suelto, --deep-all todo el pkg.idx, --pkg-report guarda ese resultado y --repair
+        /// fuerza a bajar lo que falla con una sesión de actualización.
+        /// </summary>
+        private static int Verify(CliOptions o, ClientPaths paths, TextWriter output)
+        {
+            var log = new Log(paths.LogsDir);
+            AppliedManifest applied = AppliedManifest.Load(paths, log);
+            PkgIndex index = null;
+            if (File.Exists(paths.PkgIndexFile))
+            {
+                try { index = PkgIndex.Load(paths.PkgIndexFile); }
+                catch (Exception e) { output.WriteLine("pkg.idx ilegible: " + e.Message); }
+            }
+            PkgReader reader = index != null && (o.Deep || o.DeepAll) ? new PkgReader(paths.GameDir) : null;
+
+            PackedVerifyResult packed = null;
+            PackedManifest packedRows = PackedManifest.Load(paths, log);
+            if (packedRows.Count > 0 && index != null)
+            {
+                packed = PackedVerifier.Run(paths.GameDir, index, packedRows.Entries.Values, null, CancellationToken.None);
+                output.WriteLine("empaquetados: " + packed.Summary());
+                foreach (string line in packed.Lines) output.WriteLine(line);
+            }
+            VerifyResult loose = null;
+            if (applied.Count > 0)
+            {
+                loose = LooseVerifier.Run(paths, applied, index, null, CancellationToken.None,
+                    ConfigLoader.LoadEmbedded().Game.LangIni, o.Deep ? reader : null);
+                output.WriteLine("sueltos: " + loose.Summary());
+                foreach (string line in loose.Lines) output.WriteLine(line);
+            }
+            PkgDeepResult deep = loose?.Deep;
+            if (o.DeepAll)
+            {
+                if (index == null) output.WriteLine("sin pkg.idx: no hay paquete que verificar");
+                else
+                {
+                    deep = PkgVerifier.VerifyAll(reader, index, null, CancellationToken.None);
+                    output.WriteLine(deep.Summary());
+                    foreach (PkgIssue issue in deep.Issues) output.WriteLine("  " + issue);
+                }
+            }
+            if (o.PkgReport != null)
+            {
+                var report = new StringBuilder();
+                report.AppendLine(deep != null ? deep.Summary() : "sin verificación profunda (usa --deep o --deep-all)");
+                if (deep != null) foreach (PkgIssue issue in deep.Issues) report.AppendLine(issue.ToString());
+                File.WriteAllText(o.PkgReport, report.ToString(), new UTF8Encoding(false));
+                output.WriteLine("informe: " + o.PkgReport);
+            }
+            if (loose == null && packed == null && deep == null)
+            {
+                output.WriteLine(Msg.VerifyNothing().Text);
+                return 1;
+            }
+
+            bool sound = (loose == null || (loose.AllOk && !loose.HasUnrepairable))
+                && (packed == null || packed.AllOk) && (deep == null || deep.Issues.Count == 0);
+            output.WriteLine(sound ? "verificación: todo bien" : "verificación: hay archivos que fallan");
+            if (sound || !o.Repair) return sound ? 0 : 1;
+
+            var repairKeys = new HashSet<string>(StringComparer.Ordinal);
+            if (loose != null) repairKeys.UnionWith(loose.RepairKeys);
+            if (packed != null) repairKeys.UnionWith(packed.RepairKeys);
+            if (repairKeys.Count == 0)
+            {
+                output.WriteLine("reparar: nada que se arregle bajándolo del canal (el paquete está dañado: reinstala el cliente)");
+                return 1;
+            }
+            output.WriteLine("reparar: " + repairKeys.Count + " archivo(s)");
+            return Update(o, paths, output, false, repairKeys);
+        }
+
+        /// <summary>
+        /// Mete en el paquete los bloques .gfb de una carpeta (su ruta relativa es la del archivo),
+        /// contrastados con su fila si se da la lista empaquetada; ningún bloque malo llega a PkgWriter.
+        /// </summary>
+        private static int Blocks(CliOptions o, ClientPaths paths, TextWriter output)
+        {
+            if (o.Blocks == null || !Directory.Exists(o.Blocks))
+            {
+                output.WriteLine("uso: blocks --blocks <carpeta con .gfb> [--manifest <lista empaquetada>]");
+                return 2;
+            }
+            Dictionary<string, ManifestEntry> rows = null;
+            if (o.ManifestFile != null)
+            {
+                byte[] raw = File.ReadAllBytes(o.ManifestFile);
+                IReadOnlyList<ManifestEntry> list = Bzip2Util.HasBzip2Magic(raw)
+                    ? ManifestParser.ParseBz2(new MemoryStream(raw))
+                    : ManifestParser.Parse(new UTF8Encoding(false).GetString(raw).TrimStart('\uFEFF'));
+                rows = new Dictionary<string, ManifestEntry>(StringComparer.Ordinal);
+                foreach (ManifestEntry e in list) rows[e.Key] = e;
+            }
+
+            string root = Path.GetFullPath(o.Blocks).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var writes = new List<PackedWrite>();
+            foreach (string file in Directory.GetFiles(root, "*.gfb", SearchOption.AllDirectories))
+            {
+                string rel = file.Substring(root.Length + 1, file.Length - root.Length - 1 - ".gfb".Length).Replace('/', '\\');
+                try
+                {
+                    ManifestEntry row = null;
+                    if (rows != null && !rows.TryGetValue(PkgIndex.NormalizeKey(rel), out row))
+                        throw new InvalidDataException(rel + " no está en " + o.ManifestFile);
+                    writes.Add(GfbBlock.Load(file).ToPackedWrite(rel, row));
+                    output.WriteLine("bloque " + rel);
+                }
+                catch (InvalidDataException e)
+                {
+                    output.WriteLine("RECHAZADO " + e.Message + ": el paquete no se toca");
+                    return 1;
+                }
+            }
+            if (writes.Count == 0)
+            {
+                output.WriteLine("no hay bloques .gfb en " + root);
+                return 1;
+            }
+
+            PkgRecovery recovery = PkgWriter.Recover(paths.PkgJournalFile);
+            if (recovery.HadJournal) output.WriteLine("pkg: " + recovery.Detail);
+            PkgWriteResult result = new PkgWriter(paths.GameDir, paths.PkgJournalFile).Apply(writes);
+            // Como en PackedApplier: lo que la tanda deja huérfano cuenta para el paquete.
+            PkgWaste waste = PkgWaste.Load(paths.PkgWasteFile);
+            waste.Add(result.OrphanBytes);
+            waste.Save(paths.PkgWasteFile);
+            output.WriteLine("pkg: " + result);
+            return 0;
         }
 
         /// <summary>Progreso que se atiende en el mismo hilo que informa.</summary>
