@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using Launcher.Core.Config;
 using Launcher.Core.Diag;
+using Launcher.Core.Game;
 using Launcher.Core.Lang;
 using Launcher.Core.Pkg;
 using Launcher.Core.Protocol;
@@ -51,6 +52,7 @@ namespace Launcher.Core.Cli
                     case "selfupdate": return Update(o, paths, output, true);
                     case "verify": return Verify(o, paths, output);
                     case "blocks": return Blocks(o, paths, output);
+                    case "play": return Play(o, paths, output);
                     default:
                         output.WriteLine("comando desconocido: " + o.Command + " (" + string.Join(", ", Commands) + ")");
                         return 2;
@@ -253,6 +255,77 @@ namespace Launcher.Core.Cli
             waste.Save(paths.PkgWasteFile);
             output.WriteLine("pkg: " + result);
             return 0;
+        }
+
+        /// <summary>
+        /// Lanza el juego como lo hace la ventana: login (ambos o ninguno), connect.ini y el idioma del
+        /// cliente antes de lanzar, y el exe de la config con EasyFun -a -p y el token de lanzamiento.
+        /// </summary>
+        private static int Play(CliOptions o, ClientPaths paths, TextWriter output)
+        {
+            var log = new Log(paths.LogsDir);
+            string user = (o.Account ?? string.Empty).Trim(), pass = o.Password ?? string.Empty;
+            bool hasCreds = user.Length > 0 || pass.Length > 0;
+            if (hasCreds)
+            {
+                UiText refusal = null;
+                if (user.Length == 0 || pass.Length == 0) refusal = Msg.PlayNeedBoth();
+                else if (!GameLauncher.IsValidCredentialValue(user, out string userError)) refusal = Msg.BadUser(userError ?? string.Empty);
+                else if (!GameLauncher.IsValidCredentialValue(pass, out string passError)) refusal = Msg.BadPassword(passError ?? string.Empty);
+                if (refusal != null) { output.WriteLine(refusal.Text); return 2; }
+            }
+
+            LauncherConfig cfg = o.NoRemoteConfig ? ConfigLoader.LoadEmbedded()
+                : ConfigLoader.LoadAsync(o.Mirrors.Count > 0 ? o.Mirrors : null, log, CancellationToken.None).GetAwaiter().GetResult().Config;
+            string server = cfg.Game.Server;
+            if (!string.IsNullOrEmpty(o.Server) && ConnectIni.IsValidServer(o.Server, out _)) server = o.Server;
+            if (!ConnectIni.IsValidServer(server, out string serverError))
+            {
+                output.WriteLine(Msg.PlayBadServer(serverError ?? string.Empty).Text);
+                return 2;
+            }
+
+            LauncherPrefs prefs = LauncherPrefs.Load(paths.PrefsFile);
+            string lang = o.Lang != null && LangIni.IsValidCode(o.Lang) ? o.Lang.Trim().ToLowerInvariant() : prefs.Lang;
+            string langIni = paths.LangIniFile(cfg.Game.LangIni);
+            try
+            {
+                output.WriteLine("connect.ini " + (ConnectIni.Write(paths.GameDir, server) ? "escrito" : "sin cambios") + " Server=" + server);
+                if (lang != null)
+                {
+                    bool wrote = LangIni.WriteClientLanguage(langIni, lang, cfg.Game.TranslateEnabled);
+                    output.WriteLine(cfg.Game.LangIni + " Lang=" + LangIni.Normalize(lang) + (wrote ? " escrito" : " sin cambios"));
+                }
+                else
+                {
+                    LangIni.WriteTranslateEnabled(langIni, cfg.Game.TranslateEnabled);
+                    lang = LangIni.Read(langIni);
+                }
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException)
+            {
+                output.WriteLine(Msg.PlayWriteFailed(e.Message).Text);
+                return 1;
+            }
+
+            var request = new GameLaunchRequest(paths.GameDir, cfg.Game.Exe)
+            {
+                Account = hasCreds ? user : null,
+                Password = hasCreds ? pass : null,
+                Lang = lang
+            };
+            try
+            {
+                GameLaunchResult launched = GameLauncher.Launch(request, log);
+                output.WriteLine("juego lanzado pid=" + launched.Pid + " args=" + launched.ArgumentsMasked
+                    + (launched.AlreadyRunning.Count > 0 ? " (" + launched.AlreadyRunning.Count + " cliente(s) ya abiertos)" : string.Empty));
+                return 0;
+            }
+            catch (GameLaunchException e)
+            {
+                output.WriteLine(e.Kind + ": " + (e.Text?.Text ?? e.Message));
+                return 1;
+            }
         }
 
         /// <summary>Progreso que se atiende en el mismo hilo que informa.</summary>
