@@ -1,5 +1,5 @@
 using System;
-using Launcher.Core.Cli;
+using Launcher.UI;
 
 namespace Launcher
 {
@@ -8,13 +8,7 @@ namespace Launcher
         [STAThread]
         public static int Main(string[] args)
         {
-            string[] cliArgs;
-            if (!CliRunner.IsCliInvocation(args, out cliArgs))
-            {
-                Console.Error.WriteLine("uso: Launcher.exe <" + string.Join("|", CliRunner.Commands) + "> [opciones]");
-                return 2;
-            }
-            return CliRunner.Run(cliArgs);
+            return App.Run(args);
         }
     }
 }

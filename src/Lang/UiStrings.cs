@@ -28,6 +28,9 @@ namespace Launcher.Core.Lang
 
         public int Count { get { return _table.Count; } }
 
+        /// <summary>La tabla entera (la página de MainForm la recibe por el puente).</summary>
+        public IReadOnlyDictionary<string, string> Table { get { return _table; } }
+
         public bool Has(string key)
         {
             return key != null && _table.ContainsKey(key);

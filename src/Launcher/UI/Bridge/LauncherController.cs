@@ -353,6 +353,8 @@ namespace Launcher.UI.Bridge
 
         private void OnSessionFinished(UpdateSessionResult r)
         {
+            // The session task may not have completed yet: it is done, so it no longer runs.
+            _run = null;
             _last = r;
             // A session that ended without a config keeps the previous one rather than clearing
             // it.
@@ -676,6 +678,10 @@ namespace Launcher.UI.Bridge
 
                 OnUi(delegate
                 {
+                    // The verify task is finished but may not have completed yet, so _run is
+                    // cleared by hand; otherwise IsRunning would make Repair refuse and the final
+                    // state would still render as running.
+                    _run = null;
                     LastVerify = result;
                     bool packedBroken = packedResult != null && !packedResult.AllOk;
                     bool packedDead = packedResult != null && packedResult.HasUnrepairable;
@@ -705,9 +711,6 @@ namespace Launcher.UI.Bridge
                             shadowed = result?.ShadowedByPkg.Count ?? 0,
                         });
                         if (VerifyFinished != null) VerifyFinished(result, null);
-                        // The verify task is finished but has not completed yet, so _run is
-                        // cleared by hand; otherwise IsRunning would make Repair refuse.
-                        _run = null;
                         Repair(repairKeys);
                         // The pending stop is not released here: Repair runs a new session, and
                         // OnSessionFinished releases it.
@@ -1326,7 +1329,7 @@ namespace Launcher.UI.Bridge
                         _launching = false;
                         _log.Error("play: " + ex.Kind, ex);
                         // El texto i18n va en key/args; el original queda en el log y el code es corto.
-                        PostError("launch_" + ex.Kind, ex.Text ?? Launcher.Core.Lang.UiText.Raw(ex.Message), ex.Kind != GameLaunchFailure.MissingExe);
+                        PostError("launch_" + ex.Kind, ex.Text ?? Launcher.Core.Lang.UiText.Raw(ex.Message), ex.Kind != GameLaunchErrorKind.ExeNotFound);
                     });
                 }
                 catch (Exception ex)
