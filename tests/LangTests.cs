@@ -102,6 +102,8 @@ namespace Launcher.Tests
             while (!File.Exists(Path.Combine(dir, "src", "Launcher", "UI", "FallbackForm.cs"))) dir = Path.GetDirectoryName(dir);
             string form = File.ReadAllText(Path.Combine(dir, "src", "Launcher", "UI", "FallbackForm.cs"));
             foreach (Match m in Regex.Matches(form, "_s\\.(?:T|F)\\(\"([^\"]+)\"")) yield return m.Groups[1].Value;
+            string page = File.ReadAllText(Path.Combine(dir, "src", "Launcher", "UI", "page.html"));
+            foreach (Match m in Regex.Matches(page, "\\bt\\(\"([^\"]+)\"|data-key=\"([^\"]+)\"")) yield return m.Groups[1].Value + m.Groups[2].Value;
             foreach (var n in Enum.GetNames(typeof(SessionState))) yield return "state." + n;
             foreach (var n in Enum.GetNames(typeof(IntegrityStatus))) yield return "foot.integrity." + n;
             foreach (var n in Enum.GetNames(typeof(ConfigSource))) yield return "foot.source." + n;
