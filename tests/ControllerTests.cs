@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -15,8 +16,9 @@ using Xunit;
 namespace Launcher.Tests
 {
     /// <summary>
-    /// The controller as the windows drive it: on this thread's Windows Forms context, over the
-    /// exe's folder (LauncherPaths.Default), which each test leaves as it found it.
+    /// The controller as the windows drive it: its callbacks run on this thread, in order (Mono's
+    /// Windows Forms context may swap two posts), over the exe's folder (LauncherPaths.Default),
+    /// which each test leaves as it found it.
     /// </summary>
     public class ControllerTests : IDisposable
     {
@@ -24,10 +26,16 @@ namespace Launcher.Tests
         private static readonly string[] Scratch = { "GFFeatures.ini", "connect.ini", "client.ini", "data", "launcher" };
         private readonly TempDir _home = new TempDir();
         private readonly List<Dictionary<string, object>> _messages = new List<Dictionary<string, object>>();
+        private readonly UiThread _ui = new UiThread();
+
+        private sealed class UiThread : SynchronizationContext
+        {
+            public readonly ConcurrentQueue<Action> Work = new ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback d, object state) { Work.Enqueue(() => d(state)); }
+        }
 
         public ControllerTests()
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _home.Path);
             Clean();
         }
@@ -50,6 +58,8 @@ namespace Launcher.Tests
 
         private LauncherController Controller(params string[] args)
         {
+            // The controller posts to the context it is created on, as on a window's thread.
+            SynchronizationContext.SetSynchronizationContext(_ui);
             var c = new LauncherController(LaunchOptions.Parse(args), Launcher.Core.Diag.Log.Memory(), delegate { });
             c.Message += m => _messages.Add((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(LauncherController.Json(m)));
             return c;
@@ -57,10 +67,14 @@ namespace Launcher.Tests
 
         private static Dictionary<string, object> Reply(string json) => (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json);
 
-        private static void Pump(Func<bool> done)
+        private void Pump(Func<bool> done)
         {
-            for (int i = 0; i < 3000 && !done(); i++) { Application.DoEvents(); Thread.Sleep(10); }
-            Application.DoEvents();
+            for (int i = 0; i < 3000 && !done(); i++)
+            {
+                while (_ui.Work.TryDequeue(out Action a)) a();
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
         }
 
         [Fact]
@@ -91,7 +105,7 @@ namespace Launcher.Tests
                 Assert.Equal("EN", LangIni.ReadRaw(Path.Combine(Dir, "GFFeatures.ini")));
                 Assert.Equal("en", LauncherPrefs.Load(new ClientPaths(Dir).PrefsFile).Lang);
                 Pump(() => c.LastResult != null && !c.IsRunning);
-                Assert.True(c.State == SessionState.Ready, c.StateDetail);
+                Assert.True(c.State == SessionState.Ready, c.State + " " + c.StateDetail);
                 Assert.Equal("x", File.ReadAllText(Path.Combine(Dir, "data", "ctl.txt")));
 
                 Assert.Equal("login", Reply(c.Play("player1", "", false))["code"]);

@@ -103,11 +103,15 @@ namespace Launcher.Core.Cli
             }
             var progress = new Progress(p =>
             {
-                if (!o.Verbose || (DateTime.UtcNow - lastProgress).TotalSeconds < 1 && p.Phase != UpdatePhase.Done) return;
-                lastProgress = DateTime.UtcNow;
-                lock (gate) output.WriteLine("progreso: " + p.Phase + " " + p.FilesDone + "/" + p.FilesTotal
-                    + (p.BytesTotal > 0 ? " " + UpdatePlan.FormatBytes(p.BytesDone) + "/" + UpdatePlan.FormatBytes(p.BytesTotal) : string.Empty)
-                    + (p.CurrentFile != null ? " " + p.CurrentFile : string.Empty));
+                if (!o.Verbose) return;
+                lock (gate)
+                {
+                    if ((DateTime.UtcNow - lastProgress).TotalSeconds < 1 && p.Phase != UpdatePhase.Done) return;
+                    lastProgress = DateTime.UtcNow;
+                    output.WriteLine("progreso: " + p.Phase + " " + p.FilesDone + "/" + p.FilesTotal
+                        + (p.BytesTotal > 0 ? " " + UpdatePlan.FormatBytes(p.BytesDone) + "/" + UpdatePlan.FormatBytes(p.BytesTotal) : string.Empty)
+                        + (p.CurrentFile != null ? " " + p.CurrentFile : string.Empty));
+                }
             });
 
             UpdateSessionResult r = session.RunAsync(progress, CancellationToken.None).GetAwaiter().GetResult();
