@@ -1,4 +1,3 @@
-using System.IO;
 using Launcher.Core;
 using Launcher.Core.Cli;
 using Launcher.Core.State;
@@ -10,11 +9,8 @@ namespace Launcher.Tests
     {
         private static int Run(out string output, params string[] args)
         {
-            var w = new StringWriter();
             Assert.True(CliRunner.IsCliInvocation(args, out string[] cli));
-            int rc = CliRunner.Run(cli, w);
-            output = w.ToString();
-            return rc;
+            return UpdateTests.Cli(out output, cli);
         }
 
         [Fact]
