@@ -10,8 +10,6 @@ namespace Launcher.Core.Crypto
     /// </summary>
     public static class Gfc1
     {
-        public const int HeaderSize = 24;
-
         public static bool HasMagic(byte[] buf, int offset, int count)
         {
             return buf != null && count >= 4 && offset >= 0 && offset + 4 <= buf.Length

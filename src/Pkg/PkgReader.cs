@@ -45,7 +45,7 @@ namespace Launcher.Core.Pkg
             _gameDir = gameDir;
         }
 
-        public string ContainerPath(int number)
+        private string ContainerPath(int number)
         {
             return Path.Combine(_gameDir, "pkg" + number.ToString("D3", CultureInfo.InvariantCulture) + ".pkg");
         }
