@@ -14,7 +14,8 @@ python3 "$here/patchserver/build_channel.py" "$files" "$channel" --port "$port"
 python3 -m http.server "$port" --bind 127.0.0.1 --directory "$channel" >/dev/null 2>&1 &
 trap 'kill $!' EXIT
 mkdir -p "$game"
-cp -r "$here/../src/bin/Debug/net48/." "$game/"
+# launcher/ stays behind: command-line runs from the build folder leave their saved config there
+find "$here/../src/bin/Debug/net48" -mindepth 1 -maxdepth 1 ! -name launcher -exec cp -r {} "$game/" \;
 printf 'Host=http://127.0.0.1:%s\r\nRootPath=live\r\n' "$port" > "$game/PatchServer.ini"
 cd "$game"
 MONO_IOMAP=all xvfb-run -a mono Launcher.exe --mirror "http://127.0.0.1:$port" "$@"

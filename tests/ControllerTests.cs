@@ -117,6 +117,22 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void VerifyOption_VerifiesOnceAfterTheFirstCheckReportsItsWalkAsIndex()
+        {
+            using (var server = new TestHttpServer())
+            {
+                new TestChannel(server) { Root = "live_en" }.Add("data\\ctl.txt", "x").Add("data\\Translate_EN\\T_Item.ini", "i").Publish();
+                var c = Controller("--mirror", server.Url, "--no-remote-config", "--lang", "en", "--verify");
+                c.OnPageReady();
+                Pump(() => _messages.Exists(m => (string)m["type"] == "verify") && !c.IsRunning);
+                Assert.Contains(_messages, m => (string)m["type"] == "progress" && (string)m["phase"] == "Index");
+                var verify = _messages.FindAll(m => (string)m["type"] == "verify");
+                Assert.True((bool)Assert.Single(verify)["ok"]);
+                Assert.Equal(SessionState.Ready, c.State);
+            }
+        }
+
+        [Fact]
         public void ClientSettings_RefusalsAndWrite()
         {
             var c = Controller("--no-remote-config");

@@ -53,6 +53,23 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void SelfUpdate_WithDir_ReplacesThatFoldersLauncher()
+        {
+            using (var server = new TestHttpServer())
+            using (var game = new TempDir())
+            {
+                byte[] built = File.ReadAllBytes(typeof(CliRunner).Assembly.Location);
+                var channel = TestChannel.Basic(server);
+                channel.Files["Launcher.exe"] = built;
+                channel.Publish();
+                game.File("Launcher.exe", "old");
+                Assert.Equal(0, Cli(out string output, "selfupdate", "--dir", game.Path, "--lang", "en", "--mirror", server.Url));
+                Assert.Equal(built, File.ReadAllBytes(game.File("Launcher.exe")));
+                Assert.Equal("old", File.ReadAllText(game.File("_Launcher.exe")));
+            }
+        }
+
+        [Fact]
         public void DryRun_PrintsThePlanAndWritesNoGameFile()
         {
             using (var server = new TestHttpServer())

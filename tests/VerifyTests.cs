@@ -33,6 +33,13 @@ namespace Launcher.Tests
                 Assert.Contains("forzados=1", repaired);
                 Assert.Equal("b", File.ReadAllText(game.File("data/b.txt")));
                 Assert.Equal(0, UpdateTests.Cli(out _, "verify", "--dir", game.Path));
+
+                channel.Packed.Clear();
+                channel.Publish();
+                Assert.Equal(0, UpdateTests.Update(game, server, out _));
+                Assert.False(File.Exists(new ClientPaths(game.Path).PackedManifestFile));
+                Assert.Equal(0, UpdateTests.Cli(out string loose, "verify", "--dir", game.Path));
+                Assert.DoesNotContain("empaquetados", loose);
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using Launcher.Core.Config;
@@ -88,7 +87,7 @@ namespace Launcher.Core.Cli
                 ForceKeys = forceKeys,
                 SelfUpdate = selfUpdateOnly ? new SelfUpdateOptions
                 {
-                    ExePath = Path.GetFullPath(Assembly.GetEntryAssembly()?.Location ?? paths.LauncherExeFile),
+                    ExePath = paths.LauncherExeFile,
                     DryRun = o.DryRun,
                     PrepareRelaunch = false
                 } : null

@@ -296,9 +296,11 @@ namespace Launcher.Core.Update
 
             // Lista empaquetada: si no se puede leer, esta pasada no toca el paquete.
             IReadOnlyList<ManifestEntry> packedRemote;
+            bool packedUnpublished = false;
             try
             {
                 packedRemote = await client.GetPackedListAsync(ct).ConfigureAwait(false);
+                packedUnpublished = !client.PackedListPresent;
             }
             catch (DownloadException ex)
             {
@@ -391,7 +393,7 @@ namespace Launcher.Core.Update
                 {
                     checkProgress = new SyncProgress<PlanProgress>(p => progress.Report(new UpdateProgress
                     {
-                        Phase = UpdatePhase.Preparing,
+                        Phase = UpdatePhase.Index,
                         FilesDone = p.Checked,
                         FilesTotal = p.Total,
                         CurrentFile = p.Current
@@ -625,6 +627,10 @@ namespace Launcher.Core.Update
                     {
                         _log?.Warn("no se pudo guardar packed_manifest.txt: " + ex.Message);
                     }
+                }
+                else if (packedUnpublished)
+                {
+                    PackedManifest.Delete(_paths.PackedManifestFile, _log);
                 }
 
                 // La revalidación one-shot queda sellada cuando el manifest del

@@ -38,6 +38,7 @@ namespace Launcher.UI.Bridge
         private string _rootPathInUse;
         private string _configuredRootInUse;
         private bool _autoStarted;
+        private bool _autoVerified;
         private bool _launching;
         private bool _webDataStarted;
         private ConfigSource? _webDataConfigSource;
@@ -432,6 +433,12 @@ namespace Launcher.UI.Bridge
                 // Remember stays on only if the preference was already on and there is a user;
                 // Play clears the saved login otherwise.
                 Play(user ?? string.Empty, pass ?? string.Empty, Prefs.RememberLogin && !string.IsNullOrEmpty(user));
+            }
+            // --verify runs one verify, on the first ready result only.
+            if (r.State == SessionState.Ready && _options.Verify && !_autoVerified)
+            {
+                _autoVerified = true;
+                Verify();
             }
             // El parcheo terminó o falló: liberar a la ventana para que cierre si toca.
             var stopped = _afterStop;

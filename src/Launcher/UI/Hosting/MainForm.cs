@@ -134,6 +134,8 @@ namespace Launcher.UI.Hosting
 
         private void PostToPage(object message)
         {
+            // CoreWebView2 solo responde en el hilo de la ventana; el progreso de Verify llega de un hilo del pool.
+            if (InvokeRequired) { BeginInvoke(new Action<object>(PostToPage), message); return; }
             try { _web.CoreWebView2?.PostWebMessageAsJson(LauncherController.Json(message)); }
             catch (Exception ex) { App.Log.Warn("post a la página: " + ex.Message); }
         }
