@@ -62,6 +62,12 @@ namespace Launcher.Tests
                 var channel = TestChannel.Basic(server);
                 channel.Files["Launcher.exe"] = built;
                 channel.Publish();
+                // An installed launcher signed by a publisher is replaced only by one that publisher signed.
+                string signed = Path.Combine(Path.GetDirectoryName(typeof(CliRunner).Assembly.Location), "Microsoft.Web.WebView2.Core.dll");
+                File.Copy(signed, game.File("Launcher.exe"));
+                Cli(out string refused, "selfupdate", "--dir", game.Path, "--lang", "en", "--mirror", server.Url);
+                Assert.Contains("firma Authenticode ausente", refused);
+                Assert.Equal(File.ReadAllBytes(signed), File.ReadAllBytes(game.File("Launcher.exe")));
                 game.File("Launcher.exe", "old");
                 Assert.Equal(0, Cli(out string output, "selfupdate", "--dir", game.Path, "--lang", "en", "--mirror", server.Url));
                 Assert.Equal(built, File.ReadAllBytes(game.File("Launcher.exe")));

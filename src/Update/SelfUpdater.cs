@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,7 +21,9 @@ namespace Launcher.Core.Update
     /// <item><c>Launcher.exe</c>: descarga e inflado bzip2 a <c>tmp/Launcher.exe.new</c>;
     ///       validación de tamaño y CRC32 contra el manifest, cabecera PE (MZ + PE, máquina
     ///       x86/x64, bit IMAGE_FILE_EXECUTABLE_IMAGE, magic opcional 32/64) y version info
-    ///       con <c>InternalName == "UpgradeClient ES"</c>; después se coloca moviendo el exe
+    ///       con <c>InternalName == "UpgradeClient ES"</c>; si el launcher que se sustituye está
+    ///       firmado (Authenticode), el nuevo debe llevar una firma válida del mismo certificado
+    ///       (<see cref="AuthenticodeSigner"/>); después se coloca moviendo el exe
     ///       anterior y se preparan los argumentos de relanzamiento
     ///       (<see cref="BuildRelaunchArguments"/>).</item>
     /// <item><c>WebView2Loader.dll</c>: se descarga a <c>tmp/WebView2Loader.dll.new</c> y se
@@ -169,7 +173,7 @@ namespace Launcher.Core.Update
             string bz2Path = Path.Combine(_paths.TmpDir, "Launcher.exe.bz2");
             try
             {
-                ExeValidation v = await DownloadAndVerifyExeAsync(exeEntry, bz2Path, newPath, progress, ct)
+                ExeValidation v = await DownloadAndVerifyExeAsync(exeEntry, bz2Path, newPath, exePath, progress, ct)
                     .ConfigureAwait(false);
                 if (!v.Ok)
                 {
@@ -273,11 +277,12 @@ namespace Launcher.Core.Update
 
         /// <summary>
         /// Descarga el .bz2 al tmp del destino, lo infla a <paramref name="newPath"/>,
-        /// verifica tamaño+CRC contra el manifest y valida la cabecera PE + version info.
+        /// verifica tamaño+CRC contra el manifest y valida la cabecera PE + version info y la firma
+        /// frente a la de <paramref name="exePath"/>.
         /// El .bz2 se borra siempre; el .new se deja (caller decide su suerte).
         /// </summary>
         private async Task<ExeValidation> DownloadAndVerifyExeAsync(ManifestEntry e, string bz2Path,
-            string newPath, IProgress<UpdateProgress> progress, CancellationToken ct)
+            string newPath, string exePath, IProgress<UpdateProgress> progress, CancellationToken ct)
         {
             TryDelete(newPath);
             var sw = Stopwatch.StartNew();
@@ -322,14 +327,16 @@ namespace Launcher.Core.Update
             if (_log != null) _log.Info("self-update: descargado " + e.Path + " " + produced + " B en " +
                 sw.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture) + " s");
 
-            return ValidateExecutable(newPath, e.Size, e.Crc32);
+            return ValidateExecutable(newPath, e.Size, e.Crc32, exePath);
         }
 
         /// <summary>
-        /// Validación obligatoria del .new: tamaño, CRC32, cabecera PE y version info con
-        /// <c>InternalName == "UpgradeClient ES"</c>. Pública y sin efectos.
+        /// Validación obligatoria del .new: tamaño, CRC32, cabecera PE, version info con
+        /// <c>InternalName == "UpgradeClient ES"</c> y, si <paramref name="currentExe"/> (el launcher
+        /// que se sustituye) está firmado, una firma Authenticode válida del mismo certificado.
+        /// Pública y sin efectos.
         /// </summary>
-        public static ExeValidation ValidateExecutable(string path, long expectedSize, uint expectedCrc)
+        public static ExeValidation ValidateExecutable(string path, long expectedSize, uint expectedCrc, string currentExe = null)
         {
             var v = new ExeValidation();
             try
@@ -354,6 +361,14 @@ namespace Launcher.Core.Update
                     v.Reason = "InternalName \"" + (fvi.InternalName ?? string.Empty) + "\" ≠ \"UpgradeClient ES\"";
                     return v;
                 }
+                // El CRC y el nombre vienen del mismo canal que el exe: solo la firma del launcher
+                // instalado dice quién lo publica.
+                string signer = currentExe != null && File.Exists(currentExe) ? AuthenticodeSigner(currentExe) : null;
+                if (signer != null)
+                {
+                    string newSigner = AuthenticodeSigner(path);
+                    if (newSigner != signer) { v.Reason = "firma Authenticode " + (newSigner ?? "ausente") + " ≠ la del launcher actual " + signer; return v; }
+                }
                 v.Ok = true;
                 return v;
             }
@@ -362,6 +377,42 @@ namespace Launcher.Core.Update
                 v.Reason = "validación: " + ex.Message;
                 return v;
             }
+        }
+
+        /// <summary>
+        /// Huella del certificado que firma (Authenticode) el PE <paramref name="path"/>, o null si
+        /// no es un PE o no lleva firma. Lanza si la firma PKCS#7 no se sostiene o si el resumen que
+        /// firma no es el del fichero (todo salvo el checksum, la entrada del directorio de
+        /// seguridad y la tabla de certificados, que va al final).
+        /// </summary>
+        public static string AuthenticodeSigner(string path)
+        {
+            byte[] d = File.ReadAllBytes(path);
+            if (d.Length < 0x40 || d[0] != 'M' || d[1] != 'Z') return null;
+            int pe = BitConverter.ToInt32(d, 0x3C);
+            int checksum = pe + 24 + 64;
+            int dir = pe + 24 + (BitConverter.ToUInt16(d, pe + 24) == 0x020B ? 144 : 128); // IMAGE_DIRECTORY_ENTRY_SECURITY
+            int table = BitConverter.ToInt32(d, dir);
+            if (table == 0) return null;
+            // WIN_CERTIFICATE: dwLength, wRevision, wCertificateType y el PKCS#7.
+            var pkcs7 = new byte[BitConverter.ToInt32(d, table) - 8];
+            Array.Copy(d, table + 8, pkcs7, 0, pkcs7.Length);
+            var cms = new SignedCms();
+            cms.Decode(pkcs7);
+            cms.CheckSignature(true);
+            SignerInfo si = cms.SignerInfos[0];
+            using (HashAlgorithm h = HashAlgorithm.Create(si.DigestAlgorithm.FriendlyName))
+            {
+                h.TransformBlock(d, 0, checksum, null, 0);
+                h.TransformBlock(d, checksum + 4, dir - checksum - 4, null, 0);
+                h.TransformFinalBlock(d, dir + 8, table - dir - 8);
+                // SpcIndirectDataContent termina con el resumen del fichero.
+                byte[] content = cms.ContentInfo.Content;
+                for (int i = 0; i < h.Hash.Length; i++)
+                    if (content[content.Length - h.Hash.Length + i] != h.Hash[i])
+                        throw new CryptographicException("la firma Authenticode no corresponde al contenido");
+            }
+            return si.Certificate.Thumbprint;
         }
 
         /// <summary>Comprueba MZ + cabecera PE (x86/x64, bit executable image) + magic opcional.</summary>

@@ -154,7 +154,7 @@ namespace Launcher.Core.Update
                 // removed.
                 foreach (var d in deferred)
                 {
-                    if (cancelled) break;
+                    if (cancelled) { TryDelete(d.TmpPath); continue; }
                     lock (_gate) { _active++; _currentFile = d.Item.Entry.Path; }
                     try
                     {
@@ -264,13 +264,13 @@ namespace Launcher.Core.Update
                 CleanTmpDir();
 
                 // deletes.ini: SÓLO si la pasada ha sido completa.
-                if (plan.HasDeletesIni && errorCount == 0)
+                if (plan.HasDeletesIni && errors.Count == 0)
                 {
                     foreach (var rel in DeletesIni.Apply(_paths, _log))
                         result.DeletesIniRemoved.Add(rel);
                 }
                 else if (plan.HasDeletesIni)
-                    _log?.Warn("deletes.ini: no se aplica (" + errorCount + " error(es) en esta pasada)");
+                    _log?.Warn("deletes.ini: no se aplica (" + errors.Count + " error(es) en esta pasada)");
             }
 
             lock (_gate)
@@ -322,6 +322,8 @@ namespace Launcher.Core.Update
                 for (int attempt = 0; attempt < 2; attempt++)
                 {
                     // ---- descarga ----
+                    // A second pass downloads again from byte 0, so its network count starts over.
+                    lock (_gate) _netByItem[index] = 0;
                     var progress = new Progress<DownloadProgress>(p =>
                         OnFileProgress(index, e, p, bytesTotal, filesTotal));
 
@@ -483,6 +485,7 @@ namespace Launcher.Core.Update
                     if (d > 0) _netTotal += d;
                     _netByItem[index] = Math.Max(last, p.BytesReceived);
                 }
+                else return;
                 double frac = p.Fraction ?? 0;
                 // In-flight progress is counted in original (uncompressed) bytes, using the
                 // download fraction times the manifest size, so it can be summed with

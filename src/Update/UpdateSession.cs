@@ -134,10 +134,10 @@ namespace Launcher.Core.Update
             // Sin poder auto-actualizarse, la sesión se bloquea aquí.
             bool required = configLoad.UpdateRequired ||
                             (configLoad.Config.Launcher.Mandatory && configLoad.UpdateAvailable);
-            // requiredWhy always starts with the minimum-version text and only adds the "latest
-            // ... obligatoria" part when the latest version is mandatory and available, so it
-            // covers both reasons that set required.
-            string requiredWhy = "versión 2.2.9 < mínima " + configLoad.Config.Launcher.MinVersion +
+            // requiredWhy names the minimum only when it is not met and adds the "latest ...
+            // obligatoria" part when the latest version is mandatory and available, so it covers
+            // both reasons that set required.
+            string requiredWhy = "versión 2.2.9" + (configLoad.UpdateRequired ? " < mínima " + configLoad.Config.Launcher.MinVersion : string.Empty) +
                                  (configLoad.Config.Launcher.Mandatory && configLoad.UpdateAvailable
                                      ? " (latest " + configLoad.Config.Launcher.LatestVersion + " obligatoria)"
                                      : string.Empty);
