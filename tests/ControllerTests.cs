@@ -7,6 +7,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Launcher.Core;
 using Launcher.Core.Game;
+using Launcher.Core.Protocol;
 using Launcher.Core.State;
 using Launcher.Core.Update;
 using Launcher.UI;
@@ -61,7 +62,13 @@ namespace Launcher.Tests
             // The controller posts to the context it is created on, as on a window's thread.
             SynchronizationContext.SetSynchronizationContext(_ui);
             var c = new LauncherController(LaunchOptions.Parse(args), Launcher.Core.Diag.Log.Memory(), delegate { });
-            c.Message += m => _messages.Add((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(LauncherController.Json(m)));
+            c.Message += m =>
+            {
+                var message = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(LauncherController.Json(m));
+                // Marks a message that reached the page off the window's thread.
+                if (SynchronizationContext.Current != _ui) message["offThread"] = true;
+                _messages.Add(message);
+            };
             return c;
         }
 
@@ -129,7 +136,22 @@ namespace Launcher.Tests
                 var verify = _messages.FindAll(m => (string)m["type"] == "verify");
                 Assert.True((bool)Assert.Single(verify)["ok"]);
                 Assert.Equal(SessionState.Ready, c.State);
+                Assert.Contains(_messages, m => (string)m["type"] == "progress" && (string)m["phase"] == "Verifying");
+                Assert.DoesNotContain(_messages, m => m.ContainsKey("offThread"));
             }
+        }
+
+        [Fact]
+        public void Verify_DamageWithoutALanguage_EndsIdleAfterTheRefusedRepair()
+        {
+            var paths = new ClientPaths(Dir);
+            AppliedManifest.FromEntries(paths.AppliedManifestFile, new[] { new ManifestEntry("\\data\\gone.txt", "0", 4, 1) }).Save();
+            var c = Controller("--no-remote-config");
+            Assert.True(c.Verify());
+            Pump(() => _messages.Exists(m => (string)m["type"] == "verify") && !c.IsRunning);
+            Assert.False((bool)_messages.Find(m => (string)m["type"] == "verify")["ok"]);
+            Assert.Contains(_messages, m => (string)m["type"] == "error" && (string)m["code"] == "lang");
+            Assert.Equal(SessionState.Idle, c.State);
         }
 
         [Fact]

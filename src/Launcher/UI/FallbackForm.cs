@@ -606,7 +606,7 @@ namespace Launcher.UI
             if (p.BytesPerSecond > 0) parts.Add((p.BytesPerSecond / (1024 * 1024)).ToString("0.00", CultureInfo.InvariantCulture) + " MB/s");
             // The ETA is shown only while bytes are moving, so an estimate left over from a stall
             // is not shown.
-            if (p.Eta.HasValue && p.BytesPerSecond > 0) parts.Add(_s.F("progress.eta", p.Eta.Value.ToString("mm\\:ss")));
+            if (p.Eta.HasValue && p.BytesPerSecond > 0) parts.Add(_s.F("progress.eta", ((int)p.Eta.Value.TotalMinutes).ToString(CultureInfo.InvariantCulture) + p.Eta.Value.ToString("\\:ss")));
             if (p.Errors > 0) parts.Add(_s.F("progress.errors", p.Errors));
             if (!String.IsNullOrEmpty(p.CurrentFile)) parts.Add(p.CurrentFile);
             _progressText.Text = String.Join("  ·  ", parts.ToArray());

@@ -619,6 +619,22 @@ namespace Launcher.UI.Bridge
             // The state is set before the task starts, so IsRunning and the Verifying state show
             // up together.
             SetState(SessionState.Verifying, null);
+            // Progress<T> is created here, on the UI thread, so its callbacks come back to it.
+            var vProgress = new Progress<PlanProgress>(pp =>
+            {
+                var up = new UpdateProgress
+                {
+                    Phase = UpdatePhase.Preparing,
+                    FilesDone = pp.Checked,
+                    FilesTotal = pp.Total,
+                    CurrentFile = pp.Current,
+                };
+                _lastProgress = up;
+                // Verify progress reuses the Preparing phase internally but is labelled
+                // Verifying for the page.
+                Post(ProgressMessage(up, "Verifying"));
+                if (ProgressChanged != null) ProgressChanged(up);
+            });
 
             _run = Task.Run(delegate
             {
@@ -636,21 +652,6 @@ namespace Launcher.UI.Bridge
                         try { index = Launcher.Core.Pkg.PkgIndex.Load(_paths.PkgIndexFile); }
                         catch (Exception e) { _log.Warn("verify: pkg.idx ilegible: " + e.Message); }
                     }
-                    var vProgress = new Progress<PlanProgress>(pp =>
-                    {
-                        var up = new UpdateProgress
-                        {
-                            Phase = UpdatePhase.Preparing,
-                            FilesDone = pp.Checked,
-                            FilesTotal = pp.Total,
-                            CurrentFile = pp.Current,
-                        };
-                        _lastProgress = up;
-                        // Verify progress reuses the Preparing phase internally but is labelled
-                        // Verifying for the page.
-                        Post(ProgressMessage(up, "Verifying"));
-                        if (ProgressChanged != null) ProgressChanged(up);
-                    });
                     // Dos capas por separado: lo empaquetado de los .pkg (lo que hay en pkg.idx) se verifica
                     // releyendo su contenido por rango; lo suelto (y el Translate, siempre suelto) por manifest.
                     var packed = PackedManifest.Load(_paths, _log);
@@ -718,10 +719,11 @@ namespace Launcher.UI.Bridge
                             shadowed = result?.ShadowedByPkg.Count ?? 0,
                         });
                         if (VerifyFinished != null) VerifyFinished(result, null);
-                        Repair(repairKeys);
-                        // The pending stop is not released here: Repair runs a new session, and
+                        // The pending stop is not released here when Repair runs a new session:
                         // OnSessionFinished releases it.
-                        return;
+                        if (Repair(repairKeys)) return;
+                        // Repair refused (no game language yet): verify is over all the same.
+                        SetState(SessionState.Idle, Msg.NeedLang("elige un idioma primero"));
                     }
                     else
                     {
