@@ -143,7 +143,8 @@ namespace Launcher.Core.Game {
             if (string.Equals(text, "false", StringComparison.OrdinalIgnoreCase)) text = "0";
 
             double number;
-            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number)) {
+            // "NaN" parses but is not a number: every comparison below would let it through.
+            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number) || double.IsNaN(number)) {
                 error = Msg.SettingNotNumber(key, text); return false;
             }
             // Integer and Bool keys allow only float noise of 1e-9. "1600.0" and "1.6e3" pass as
