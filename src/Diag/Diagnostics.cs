@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using Launcher.Core.Config;
 using Launcher.Core.Game;
 using Launcher.Core.Update;
 using Microsoft.Win32;
@@ -61,7 +62,7 @@ namespace Launcher.Core.Diag
             // A null info still gives a full report, with each field shown as "?" or its fallback.
             info = info ?? new DiagnosticsInfo();
             StringBuilder sb = new StringBuilder();
-            sb.Append("=== ").Append("GF Exile Launcher").Append(' ').Append("2.2.9")
+            sb.Append("=== ").Append("GF Exile Launcher").Append(' ').Append(ConfigLoadResult.LauncherVersion)
               .Append(" — diagnóstico ")
               .Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))
               .AppendLine(" ===");
@@ -71,7 +72,7 @@ namespace Launcher.Core.Diag
             sb.Append(".NET: CLR ").Append(Environment.Version)
               .Append(" | Framework release ").Append(NetFrameworkRelease() ?? "?")
               .Append(" | ").Append(RuntimeInformation.FrameworkDescription).AppendLine();
-            sb.Append("Launcher: ").Append("2.2.9")
+            sb.Append("Launcher: ").Append(ConfigLoadResult.LauncherVersion)
               .Append(" | dir=").Append(info.GameDir ?? LauncherPaths.GameDir).AppendLine();
             sb.Append("WebView2: ").Append(info.WebView2Version ?? "n/a").AppendLine();
             sb.Append("Config: ").Append(info.ConfigSource ?? "?")

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
+using Launcher.Core.Config;
 using Launcher.Core.Diag;
 
 namespace Launcher.Core.Net
@@ -85,7 +86,7 @@ namespace Launcher.Core.Net
             // Timeout total infinito: son ficheros de GB; el stall watchdog por
             // lectura decide cuándo se considera muerta una conexión.
             client.Timeout = Timeout.InfiniteTimeSpan;
-            client.DefaultRequestHeaders.UserAgent.ParseAdd("TordaRaLauncher/2.2.9");
+            client.DefaultRequestHeaders.UserAgent.ParseAdd("TordaRaLauncher/" + ConfigLoadResult.LauncherVersion);
             return client;
         }
 

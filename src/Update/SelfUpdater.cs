@@ -8,6 +8,7 @@ using System.Security.Cryptography.Pkcs;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Launcher.Core.Config;
 using Launcher.Core.Diag;
 using Launcher.Core.Net;
 using Launcher.Core.Protocol;
@@ -164,7 +165,7 @@ namespace Launcher.Core.Update
 
             if (!opt.DryRun)
             {
-                outcome.Attempt = state.NoteAttempt(exeEntry.Crc32, "2.2.9");
+                outcome.Attempt = state.NoteAttempt(exeEntry.Crc32, ConfigLoadResult.LauncherVersion);
                 try { state.Save(_paths.SelfUpdateStateFile); }
                 catch (Exception e) { if (_log != null) _log.Warn("selfupdate.json: " + e.Message); }
             }

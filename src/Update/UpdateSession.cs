@@ -137,7 +137,7 @@ namespace Launcher.Core.Update
             // requiredWhy names the minimum only when it is not met and adds the "latest ...
             // obligatoria" part when the latest version is mandatory and available, so it covers
             // both reasons that set required.
-            string requiredWhy = "versión 2.2.9" + (configLoad.UpdateRequired ? " < mínima " + configLoad.Config.Launcher.MinVersion : string.Empty) +
+            string requiredWhy = "versión " + ConfigLoadResult.LauncherVersion + (configLoad.UpdateRequired ? " < mínima " + configLoad.Config.Launcher.MinVersion : string.Empty) +
                                  (configLoad.Config.Launcher.Mandatory && configLoad.UpdateAvailable
                                      ? " (latest " + configLoad.Config.Launcher.LatestVersion + " obligatoria)"
                                      : string.Empty);
@@ -155,7 +155,7 @@ namespace Launcher.Core.Update
                 Blocked(result, Msg.UpdateRequiredNoSelfUpdate(
                     "hay que actualizar el launcher: " + requiredWhy +
                     (Options.SkipUpdate ? " (sin update no se puede auto-actualizar)" : " (esta sesión no puede auto-actualizarse: abre el launcher normal o descárgalo de la web)"),
-                    "2.2.9", requiredVersion));
+                    ConfigLoadResult.LauncherVersion, requiredVersion));
                 return;
             }
 
@@ -253,7 +253,7 @@ namespace Launcher.Core.Update
                 {
                     Blocked(result, Msg.UpdateRequiredNoManifest(
                         "hay que actualizar el launcher (" + requiredWhy + ") y el manifest del canal no está disponible: " + ex.Message,
-                        "2.2.9", requiredVersion, ex.Message));
+                        ConfigLoadResult.LauncherVersion, requiredVersion, ex.Message));
                     result.CanRetry = true;
                     return;
                 }
@@ -448,7 +448,7 @@ namespace Launcher.Core.Update
                     Blocked(result, Msg.UpdateRequiredNotPublished(
                         "hay que actualizar el launcher (" + requiredWhy + ") pero el canal " + channel.RootPath +
                         " no publica \\Launcher.exe: descárgalo de la web",
-                        "2.2.9", requiredVersion));
+                        ConfigLoadResult.LauncherVersion, requiredVersion));
                     return;
                 }
 
@@ -669,7 +669,7 @@ namespace Launcher.Core.Update
                 {
                     Blocked(result, Msg.UpdateRequiredNoSelfUpdate(
                         "hay que actualizar el launcher: " + requiredWhy + " (esta sesión no puede auto-actualizarse: abre el launcher normal o descárgalo de la web)",
-                        "2.2.9", requiredVersion));
+                        ConfigLoadResult.LauncherVersion, requiredVersion));
                     return true;
                 }
                 result.SetSelfUpdateNotice(Msg.SelfUpdateNextStart());
@@ -709,7 +709,7 @@ namespace Launcher.Core.Update
                     {
                         Blocked(result, Msg.UpdateRequiredFailed(
                             "hay que actualizar el launcher (" + requiredWhy + ") y no se pudo: " + (outcome.Error ?? outcome.Message ?? "?"),
-                            "2.2.9", requiredVersion, outcome.Error ?? outcome.Message ?? "?"));
+                            ConfigLoadResult.LauncherVersion, requiredVersion, outcome.Error ?? outcome.Message ?? "?"));
                         return true;
                     }
                     return false; // el loader no aborta la sesión
@@ -720,7 +720,7 @@ namespace Launcher.Core.Update
                     {
                         Blocked(result, Msg.UpdateRequiredRelaunch(
                             "hay que actualizar el launcher (" + requiredWhy + ") pero esta pasada viene de un relanzamiento (-noreborn) y el exe sigue sin coincidir con el canal: cierra el launcher, ábrelo de nuevo o descárgalo de la web",
-                            "2.2.9", requiredVersion));
+                            ConfigLoadResult.LauncherVersion, requiredVersion));
                         return true;
                     }
                     if (outcome.Message != null)
@@ -733,7 +733,7 @@ namespace Launcher.Core.Update
                     {
                         Blocked(result, Msg.UpdateRequiredGaveUp(
                             "hay que actualizar el launcher (" + requiredWhy + ") y " + outcome.Message,
-                            "2.2.9", requiredVersion, outcome.Attempt));
+                            ConfigLoadResult.LauncherVersion, requiredVersion, outcome.Attempt));
                         return true;
                     }
                     if (outcome.Message != null)
@@ -746,7 +746,7 @@ namespace Launcher.Core.Update
                     {
                         Blocked(result, Msg.UpdateRequiredFailed(
                             "hay que actualizar el launcher (" + requiredWhy + ") y no se pudo: " + (outcome.Error ?? outcome.Message ?? "?"),
-                            "2.2.9", requiredVersion, outcome.Error ?? outcome.Message ?? "?"));
+                            ConfigLoadResult.LauncherVersion, requiredVersion, outcome.Error ?? outcome.Message ?? "?"));
                         // Errors and cancellations inside the self-update may pass on a retry, so
                         // CanRetry is set back to true after Blocked.
                         result.CanRetry = true;

@@ -617,7 +617,7 @@ namespace Launcher.UI
             LauncherConfig cfg = _controller.EffectiveConfig;
             UpdateSessionResult result = _controller.LastResult;
             string lang = _controller.Prefs.Lang;
-            List<string> parts = new List<string> { _s.F("foot.launcher", "2.2.9") };
+            List<string> parts = new List<string> { _s.F("foot.launcher", ConfigLoadResult.LauncherVersion) };
             if (lang != null && cfg.ChannelFor(lang, null) != null) parts.Add(_s.F("foot.channel", cfg.ChannelFor(lang, null)));
             // A leading slash is trimmed for display only.
             if (result != null && result.SubPath.Length > 0) parts.Add(result.SubPath.TrimStart('/'));

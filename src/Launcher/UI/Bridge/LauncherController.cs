@@ -1487,8 +1487,8 @@ namespace Launcher.UI.Bridge
             {
                 type = type,
                 name = "Northgate Launcher",
-                version = "2.2.9",
-                infoVersion = "2.2.9",
+                version = ConfigLoadResult.LauncherVersion,
+                infoVersion = ConfigLoadResult.LauncherVersion,
                 os = Launcher.Core.Diag.Diagnostics.OsDescription(),
                 osMajor = Environment.OSVersion.Version.Major,
                 is64 = Environment.Is64BitProcess,
