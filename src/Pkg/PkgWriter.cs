@@ -182,23 +182,23 @@ namespace Launcher.Core.Pkg {
                     foreach (int idxW in replacements) {
                         byte[] rec = (byte[])scan.WantedRaw[keys[idxW]].Clone();
                         FillRecord(rec, writes[idxW], offsets[idxW], container);
-                        idx.Seek(292L + scan.WantedIndex[keys[idxW]] * 592L, SeekOrigin.Begin);
-                        idx.Write(rec, 0, 592);
+                        idx.Seek(PkgIndex.HeaderSize + (long)scan.WantedIndex[keys[idxW]] * PkgIndex.RecordSize, SeekOrigin.Begin);
+                        idx.Write(rec, 0, PkgIndex.RecordSize);
                     }
                     // Altas: registros nuevos anexados al final del índice.
                     if (additions.Count > 0) {
-                        var block = new byte[additions.Count * 592];
+                        var block = new byte[additions.Count * PkgIndex.RecordSize];
                         for (int n = 0; n < additions.Count; n++) {
                             int i = additions[n];
-                            int pos = n * 592;
-                            var rec = new byte[592];
+                            int pos = n * PkgIndex.RecordSize;
+                            var rec = new byte[PkgIndex.RecordSize];
                             SplitPath(writes[i].RelativePath, out string name, out string dir);
                             BitConverter.GetBytes(scan.MaxIdx + 1 + n).CopyTo(rec, 0);                          // +0 número de registro
                             BitConverter.GetBytes((int)(scan.Length + pos)).CopyTo(rec, 8);                     // +8 posición en el idx
                             Latin1.GetBytes(name).CopyTo(rec, 60);                                             // +60 nombre
                             if (dir.Length > 0) Latin1.GetBytes(dir).CopyTo(rec, 320);                        // +320 directorio
                             FillRecord(rec, writes[i], offsets[i], container);
-                            Buffer.BlockCopy(rec, 0, block, pos, 592);
+                            Buffer.BlockCopy(rec, 0, block, pos, PkgIndex.RecordSize);
                         }
                         idx.Seek(scan.Length, SeekOrigin.Begin);
                         idx.Write(block, 0, block.Length);
@@ -232,7 +232,7 @@ namespace Launcher.Core.Pkg {
             BitConverter.GetBytes(AttributeArchive).CopyTo(rec, 24); // +24 atributos
             BitConverter.GetBytes(0).CopyTo(rec, 28);                // +28
             for (int i = 0; i < 3; i++)                              // +32, +40, +48 fechas
-                BitConverter.GetBytes(w.MTime).CopyTo(rec, AttributeArchive + i * 8);
+                BitConverter.GetBytes(w.MTime).CopyTo(rec, 32 + i * 8);
             BitConverter.GetBytes(w.PlainSize).CopyTo(rec, 56);      // +56 tamaño original
             BitConverter.GetBytes(0).CopyTo(rec, 580);               // +580
             BitConverter.GetBytes(container).CopyTo(rec, 584);       // +584 contenedor ("pkg" + %03d + ".pkg")
@@ -270,22 +270,22 @@ namespace Launcher.Core.Pkg {
             using (var fs = new FileStream(idxPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16)) {
                 long len = fs.Length;
                 s.Length = len;
-                if (len < 292)
+                if (len < PkgIndex.HeaderSize)
                     throw new InvalidDataException("pkg.idx demasiado corto (" + len + " B)");
-                var head = new byte[292];
+                var head = new byte[PkgIndex.HeaderSize];
                 ReadExactly(fs, head, head.Length);
-                if (Latin1.GetString(head, 260, "PackVer01".Length) != "PackVer01")
+                if (Latin1.GetString(head, 260, PkgIndex.Magic.Length) != PkgIndex.Magic)
                     throw new InvalidDataException("pkg.idx sin magic PackVer01");
                 if (BitConverter.ToInt32(head, 288) != 0)
                     throw new InvalidDataException("pkg.idx: el dword +" + 288 +
                         " no es 0 (el cliente lo rechaza)");
-                long datos = len - 292;
-                if (datos % 592 != 0)
-                    throw new InvalidDataException("pkg.idx: " + datos +
-                        " B de registros no son múltiplo de " + 592 +
+                long recordBytes = len - PkgIndex.HeaderSize;
+                if (recordBytes % PkgIndex.RecordSize != 0)
+                    throw new InvalidDataException("pkg.idx: " + recordBytes +
+                        " B de registros no son múltiplo de " + PkgIndex.RecordSize +
                         " (¿una tanda anterior quedó a medias?)");
-                int n = (int)(datos / 592);
-                var rec = new byte[592];
+                int n = (int)(recordBytes / PkgIndex.RecordSize);
+                var rec = new byte[PkgIndex.RecordSize];
                 for (int i = 0; i < n; i++) {
                     ReadExactly(fs, rec, rec.Length);
                     int idx = BitConverter.ToInt32(rec, 0);
@@ -368,10 +368,10 @@ namespace Launcher.Core.Pkg {
                 if (line.Length == 0) continue;
                 if (line == "COMMIT") { commit = true; continue; }
                 if (line == "READY") continue;
-                int sp0 = line.IndexOf(' ');
-                if (sp0 <= 0) continue;
-                string tag = line.Substring(0, sp0);
-                string rest = line.Substring(sp0 + 1);
+                int tagEnd = line.IndexOf(' ');
+                if (tagEnd <= 0) continue;
+                string tag = line.Substring(0, tagEnd);
+                string rest = line.Substring(tagEnd + 1);
                 switch (tag) {
                     case "DIR": dir = rest; break;
                     case "IDX": idxLen = long.Parse(rest, CultureInfo.InvariantCulture); break;
@@ -384,10 +384,10 @@ namespace Launcher.Core.Pkg {
                         break;
                     }
                     case "REC": {
-                        int sp1 = rest.IndexOf(' ');
+                        int indexEnd = rest.IndexOf(' ');
                         recs.Add(new KeyValuePair<int, byte[]>(
-                            int.Parse(rest.Substring(0, sp1), CultureInfo.InvariantCulture),
-                            FromHex(rest.Substring(sp1 + 1))));
+                            int.Parse(rest.Substring(0, indexEnd), CultureInfo.InvariantCulture),
+                            FromHex(rest.Substring(indexEnd + 1))));
                         break;
                     }
                 }
@@ -413,7 +413,7 @@ namespace Launcher.Core.Pkg {
             RestoreBytes(Path.Combine(dir, "pkg.sp"), sp);
             using (var fs = new FileStream(Path.Combine(dir, "pkg.idx"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {
                 foreach (var kv in recs) {
-                    fs.Seek(292L + kv.Key * 592L, SeekOrigin.Begin);
+                    fs.Seek(PkgIndex.HeaderSize + (long)kv.Key * PkgIndex.RecordSize, SeekOrigin.Begin);
                     fs.Write(kv.Value, 0, kv.Value.Length);
                 }
                 if (fs.Length > idxLen) fs.SetLength(idxLen);

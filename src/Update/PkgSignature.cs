@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using Launcher.Core.Pkg;
 
 namespace Launcher.Core.Update
 {
@@ -10,7 +11,7 @@ namespace Launcher.Core.Update
     public static class PkgSignature
     {
         /// <summary>Las tandas dejan intactos los 292 primeros bytes del índice.</summary>
-        public const int RecordsOffset = 292;
+        public const int RecordsOffset = PkgIndex.HeaderSize;
 
         /// <summary>
         /// Parsed reference signature for pkg.idx: one hash and record count for the state before a
@@ -117,8 +118,8 @@ namespace Launcher.Core.Update
                     // The body must be an exact multiple of 592-byte records. For example, a
                     // 1476-byte file gives 1184 bytes of body, which is 2 records. A partial
                     // record makes the file unsignable instead of being rounded down.
-                    if (body % 592 != 0) return false;
-                    records = (int)(body / 592);
+                    if (body % PkgIndex.RecordSize != 0) return false;
+                    records = (int)(body / PkgIndex.RecordSize);
                     // Only the body after the header is hashed, so the 292 header bytes do not
                     // affect the hash.
                     fs.Seek(RecordsOffset, SeekOrigin.Begin);
