@@ -230,10 +230,10 @@ namespace Launcher.Core.Diag
                     string dirPath = Path.Combine(gameDir, dirName);
                     bool hasDir = Directory.Exists(dirPath);
                     int iniCount = IntegrityCheck.CountIni(dirPath);
-                    bool hasItem = hasDir && File.Exists(Path.Combine(dirPath, "T_Item.ini"));
+                    bool hasItem = hasDir && File.Exists(Path.Combine(dirPath, IntegrityCheck.TranslateItemFile));
                     sb.Append("  ").Append(dirName).Append(": ").Append(hasDir ? "existe" : "NO EXISTE")
                       .Append(", ").Append(iniCount).Append(" .ini (se esperan ").Append(38).Append("), ")
-                      .Append("T_Item.ini").Append(hasItem ? " OK" : " AUSENTE").AppendLine();
+                      .Append(IntegrityCheck.TranslateItemFile).Append(hasItem ? " OK" : " AUSENTE").AppendLine();
                 }
                 foreach (string logName in new string[] { "GFFeatures.log", "GFTranslate.log" })
                 {

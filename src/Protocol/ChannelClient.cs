@@ -109,7 +109,7 @@ namespace Launcher.Core.Protocol
         /// <summary>Descarga y parsea el manifiesto de la versión actual.</summary>
         public async Task<IReadOnlyList<ManifestEntry>> GetManifestAsync(CancellationToken ct)
         {
-            FetchResult fetch = await _http.FetchAsync(m => Channel.BuildUrl(m, "/GameDataFileList.txt.bz2"), ct)
+            FetchResult fetch = await _http.FetchAsync(m => Channel.BuildUrl(m, PatchChannel.ManifestLeaf), ct)
                 .ConfigureAwait(false);
             if (!fetch.Ok)
             {
@@ -117,13 +117,13 @@ namespace Launcher.Core.Protocol
                 // tell a missing version from a network failure.
                 throw new DownloadException(
                     fetch.Status == FetchStatus.NotFound ? DownloadErrorKind.NotFound : DownloadErrorKind.Transport,
-                    fetch.Url ?? "/GameDataFileList.txt.bz2", fetch.StatusCode,
+                    fetch.Url ?? PatchChannel.ManifestLeaf, fetch.StatusCode,
                     "manifest no disponible: " + (fetch.Error ?? "?"));
             }
             // The magic check rejects HTML or error bodies before they reach the decompressor.
             if (!Bzip2Util.HasBzip2Magic(fetch.Bytes))
             {
-                throw new DownloadException(DownloadErrorKind.Other, fetch.Url ?? "/GameDataFileList.txt.bz2",
+                throw new DownloadException(DownloadErrorKind.Other, fetch.Url ?? PatchChannel.ManifestLeaf,
                     fetch.StatusCode, "manifest sin magic bzip2 (" + fetch.Bytes.Length + " B) desde " + fetch.Mirror);
             }
 
@@ -151,7 +151,7 @@ namespace Launcher.Core.Protocol
         public async Task<IReadOnlyList<ManifestEntry>> GetPackedListAsync(CancellationToken ct)
         {
             FetchResult fetch = await _http.FetchAsync(
-                m => Channel.BuildUrl(m, "/GameDataFileList_PKG.txt.bz2"), ct,
+                m => Channel.BuildUrl(m, PatchChannel.PackedListLeaf), ct,
                 maxAttemptsOverride: 1).ConfigureAwait(false);
             if (!fetch.Ok)
             {
@@ -167,7 +167,7 @@ namespace Launcher.Core.Protocol
             // instead of being soft.
             if (!Bzip2Util.HasBzip2Magic(fetch.Bytes))
             {
-                throw new DownloadException(DownloadErrorKind.Other, fetch.Url ?? "/GameDataFileList_PKG.txt.bz2",
+                throw new DownloadException(DownloadErrorKind.Other, fetch.Url ?? PatchChannel.PackedListLeaf,
                     fetch.StatusCode, "lista empaquetada sin magic bzip2 (" + fetch.Bytes.Length + " B) desde " + fetch.Mirror);
             }
 
@@ -193,7 +193,7 @@ namespace Launcher.Core.Protocol
         {
             try
             {
-                FetchResult fetch = await _http.FetchAsync(m => Channel.BuildUrl(m, "/pkg_idx.sig"), ct, 1).ConfigureAwait(false);
+                FetchResult fetch = await _http.FetchAsync(m => Channel.BuildUrl(m, PatchChannel.PkgSignatureLeaf), ct, 1).ConfigureAwait(false);
                 if (!fetch.Ok)
                 {
                     _log?.Info("pkg_idx.sig: " + (fetch.Status == FetchStatus.NotFound ? "404 (soft)" : "no disponible (soft): " + fetch.Error));
@@ -216,7 +216,7 @@ namespace Launcher.Core.Protocol
             try
             {
                 FetchResult fetch = await _http.FetchAsync(
-                    m => Channel.BuildUrl(m, "/data/Translate/GameDataTranslateFileList.txt"), ct,
+                    m => Channel.BuildUrl(m, PatchChannel.TranslateListLeaf), ct,
                     maxAttemptsOverride: 1).ConfigureAwait(false);
                 if (!fetch.Ok)
                 {

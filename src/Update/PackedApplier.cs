@@ -300,11 +300,9 @@ namespace Launcher.Core.Update
                 // written by this point, so the batch still counts as applied.
                 try { waste.Save(_paths.PkgWasteFile); } catch (Exception ex) { _log?.Warn("pkg_waste.json: " + ex.Message); }
                 long package = PkgWaste.PackageBytes(_paths.GameDir);
-                // The 15 % in the message is fixed text. The real threshold is whatever
-                // IsOverThreshold uses, so the two must be kept in step by hand.
                 if (waste.IsOverThreshold(package))
                     _log?.Warn("pkg: la basura acumulada (" + UpdatePlan.FormatBytes(waste.OrphanBytes) + " de " +
-                        UpdatePlan.FormatBytes(package) + ") pasa del " + (15.0).ToString("0", CultureInfo.InvariantCulture) +
+                        UpdatePlan.FormatBytes(package) + ") pasa del " + (PkgWaste.Threshold * 100).ToString("0", CultureInfo.InvariantCulture) +
                         " %: la salida es reinstalar del zip (no hay compactación).");
             }
             catch (Exception ex)

@@ -7,11 +7,7 @@ namespace Launcher.Core.Update
     /// <summary>Opciones de una pasada de autoactualización.</summary>
     public sealed class SelfUpdateOptions
     {
-        /// <summary>
-        /// Matches SelfUpdateState.DefaultMaxAttempts; the two values are separate and have to be
-        /// kept in sync by hand.
-        /// </summary>
-        int attempts = 2;
+        int attempts = SelfUpdateState.DefaultMaxAttempts;
 
         /// <summary>Ruta real del ejecutable instalado.</summary>
         public string ExePath { get; set; }

@@ -201,7 +201,7 @@ public sealed class UpdatePlanner
 
     public static bool IsSelfUpdatePath(string key)
     {
-        return key == "launcher.exe" || key == "webview2loader.dll";
+        return key == SelfUpdater.ExeKey || key == SelfUpdater.LoaderKey;
     }
 
     /// <summary>
@@ -465,7 +465,7 @@ public sealed class UpdatePlanner
             if (IsSelfUpdatePath(key))
             {
                 string local = _paths.Resolve(entry.Path);
-                if (key == "launcher.exe")
+                if (key == SelfUpdater.ExeKey)
                 {
                     plan.LauncherExeInManifest = true;
                 }
@@ -481,7 +481,7 @@ public sealed class UpdatePlanner
                     if (size == entry.Size && crc == entry.Crc32)
                     {
                         plan.Skips.Add(new PlanItem(entry, PlanAction.Skip, "self-update: igual", adopt: true));
-                        if (key == "launcher.exe")
+                        if (key == SelfUpdater.ExeKey)
                         {
                             plan.LauncherExeInSync = true;
                         }

@@ -223,7 +223,7 @@ namespace Launcher.Core.Update
             SetState(SessionState.CheckingVersion);
             // Any missing, zero or negative concurrency becomes 4. The same value is given to the
             // downloader, the disk-space check and every applier.
-            int concurrency = Options.Concurrency is > 0 ? Options.Concurrency.Value : 4;
+            int concurrency = Options.Concurrency is > 0 ? Options.Concurrency.Value : LauncherPrefs.DefaultConcurrency;
             var http = new HttpDownloader(mirrors, _log, concurrency);
             if (Options.LimitKbps is > 0)
             {
@@ -704,7 +704,7 @@ namespace Launcher.Core.Update
                     }
                     // Con update obligatorio, si el exe estaba pendiente y no se
                     // actualizó, la sesión se bloquea.
-                    if (required && Find(plan, "launcher.exe") != null && !outcome.ExeUpdated &&
+                    if (required && Find(plan, SelfUpdater.ExeKey) != null && !outcome.ExeUpdated &&
                         outcome.Kind != SelfUpdateOutcomeKind.DryRunOk)
                     {
                         Blocked(result, Msg.UpdateRequiredFailed(

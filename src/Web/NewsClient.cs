@@ -306,7 +306,7 @@ namespace Launcher.Core.Web
             if (!d.TryGetValue(key, out v) || v == null) return;
             string s = v as string;
             // A plain string is stored under "*" so NewsItem.Pick uses it for any language.
-            if (s != null) { if (!string.IsNullOrWhiteSpace(s)) into["*"] = Truncate(s); return; }
+            if (s != null) { if (!string.IsNullOrWhiteSpace(s)) into[NewsItem.AnyLang] = Truncate(s); return; }
             Dictionary<string, object> m = v as Dictionary<string, object>;
             if (m != null)
             {

@@ -124,9 +124,9 @@ namespace Launcher.UI
         public static string StartupNotes { get; private set; } = string.Empty;
         private static Log _log;
         /// <summary>
-        /// Created lazily on first use; 1048576 bytes is 1 MiB per file, with 3 kept.
+        /// Created lazily on first use; 1 MiB per file, with 3 kept.
         /// </summary>
-        public static Log Log { get { return _log ?? (_log = new Log(LogsDir, "launcher", 1048576L, 3)); } }
+        public static Log Log { get { return _log ?? (_log = new Log(LogsDir, "launcher", Log.DefaultMaxBytes, Log.DefaultKeep)); } }
 
         public static void TryAppendLog(string line) { Log.Info(line); }
     }

@@ -124,7 +124,7 @@ namespace Launcher.UI.Bridge
 
         public string NewsImageDir
         {
-            get { return Path.Combine(_paths.StateDir, "newsimg"); }
+            get { return Path.Combine(_paths.StateDir, NewsClient.ImageDirName); }
         }
 
         // ---------- Eventos (siempre a la UI) ----------
@@ -1006,7 +1006,7 @@ namespace Launcher.UI.Bridge
             _newsBusy = true;
             var cfg = EffectiveConfig;
             var url = cfg.Urls.News;
-            var cache = Path.Combine(_paths.StateDir, "news.json");
+            var cache = Path.Combine(_paths.StateDir, NewsClient.CacheFileName);
             var imgDir = NewsImageDir;
             var ct = WebToken();
             Task.Run(async () =>
@@ -1126,7 +1126,7 @@ namespace Launcher.UI.Bridge
         // ---------- Ajustes del cliente (client.ini) ----------
 
         /// <summary>Ruta del client.ini: en la raíz del cliente, al lado del exe.</summary>
-        public string ClientIniPath { get { return Path.Combine(_paths.GameDir, "client.ini"); } }
+        public string ClientIniPath { get { return Path.Combine(_paths.GameDir, ClientSettings.FileName); } }
 
         public string GetClientSettingsJson()
         {
