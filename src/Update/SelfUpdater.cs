@@ -533,7 +533,7 @@ namespace Launcher.Core.Update
                     if (low == "-g") { parts.Add(a); continue; }
                     // Opciones propias con valor: se descartan junto con su valor.
                     if (a.StartsWith("-", StringComparison.Ordinal) &&
-                        a.StartsWith("--", StringComparison.Ordinal) && NativeTakesValue(low))
+                        a.StartsWith("--", StringComparison.Ordinal) && OwnOptionTakesValue(low))
                     { i++; continue; }
                     continue;
                 }
@@ -543,7 +543,7 @@ namespace Launcher.Core.Update
         }
 
         /// <summary>Opciones propias del launcher que llevan un valor a continuación.</summary>
-        private static bool NativeTakesValue(string lowerArg)
+        private static bool OwnOptionTakesValue(string lowerArg)
         {
             return lowerArg == "--lang" || lowerArg == "--ui-lang" || lowerArg == "--mirror"
                 || lowerArg == "--screenshot" || lowerArg == "--screenshot-live"

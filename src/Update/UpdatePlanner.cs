@@ -588,13 +588,13 @@ public sealed class UpdatePlanner
 
             // Without a baseline the index is always built at the start, so it is non-null here.
             // Index keys are lower case, so this only finds a key that is itself lower case.
-            if (localIndex!.TryGetValue(key, out long localSize2))
+            if (localIndex!.TryGetValue(key, out long indexedSize))
             {
                 // A size mismatch is enough to download, so the CRC is only computed when the
                 // sizes agree.
-                if (localSize2 != entry.Size)
+                if (indexedSize != entry.Size)
                 {
-                    AddDownload(plan, entry, "suelto con tamaño distinto", localSize2);
+                    AddDownload(plan, entry, "suelto con tamaño distinto", indexedSize);
                     continue;
                 }
 
@@ -607,7 +607,7 @@ public sealed class UpdatePlanner
                 }
                 else
                 {
-                    AddDownload(plan, entry, "suelto con crc distinto", localSize2);
+                    AddDownload(plan, entry, "suelto con crc distinto", indexedSize);
                 }
             }
             else if (_pkg != null && _pkg.Contains(key))
@@ -786,17 +786,17 @@ public sealed class UpdatePlanner
     private Dictionary<string, long> BuildLocalIndex(CancellationToken ct)
     {
         var index = new Dictionary<string, long>(StringComparer.Ordinal);
-        string ralrira = _paths.GameDir;
-        if (!Directory.Exists(ralrira))
+        string gameDir = _paths.GameDir;
+        if (!Directory.Exists(gameDir))
         {
             return index;
         }
 
         // Assumes GameDir has no trailing separator; if it had one, one extra character would be
         // cut from each relative path.
-        int prefixLength = ralrira.Length + 1; // +1 para el '\'
+        int prefixLength = gameDir.Length + 1; // +1 para el '\'
         var pending = new Stack<DirectoryInfo>();
-        pending.Push(new DirectoryInfo(ralrira));
+        pending.Push(new DirectoryInfo(gameDir));
 
         while (pending.Count > 0)
         {
@@ -828,7 +828,7 @@ public sealed class UpdatePlanner
                     }
 
                     // La carpeta launcher\ de la raíz no se recorre.
-                    if (sub.Parent != null && string.Equals(sub.Parent.FullName, ralrira, StringComparison.OrdinalIgnoreCase)
+                    if (sub.Parent != null && string.Equals(sub.Parent.FullName, gameDir, StringComparison.OrdinalIgnoreCase)
                         && string.Equals(sub.Name, "launcher", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
@@ -846,7 +846,7 @@ public sealed class UpdatePlanner
             }
         }
 
-        _log?.Info("índice local: " + index.Count + " archivos sueltos bajo " + ralrira);
+        _log?.Info("índice local: " + index.Count + " archivos sueltos bajo " + gameDir);
         return index;
     }
 

@@ -467,11 +467,11 @@ namespace Launcher.Core.Update
                     // plan caliente: emparejamientos y olvidos se guardan igual
                     if (HasAdoptions(plan))
                     {
-                        var applier0 = new UpdateApplier(http, channel, _paths, applied, journal, _log)
+                        var applier = new UpdateApplier(http, channel, _paths, applied, journal, _log)
                         {
                             Concurrency = concurrency
                         };
-                        result.Apply = await applier0.ApplyAsync(plan, progress, ct).ConfigureAwait(false);
+                        result.Apply = await applier.ApplyAsync(plan, progress, ct).ConfigureAwait(false);
                         Say("update: " + result.Apply.Summary());
                     }
                 }
@@ -677,8 +677,8 @@ namespace Launcher.Core.Update
             }
 
             SetState(SessionState.SelfUpdating, Msg.SelfUpdateFiles(names));
-            var su0 = new SelfUpdater(http, channel, _paths, applied, _log);
-            SelfUpdateOutcome outcome = await su0.RunAsync(plan.SelfUpdates, su, progress, ct).ConfigureAwait(false);
+            var selfUpdater = new SelfUpdater(http, channel, _paths, applied, _log);
+            SelfUpdateOutcome outcome = await selfUpdater.RunAsync(plan.SelfUpdates, su, progress, ct).ConfigureAwait(false);
             result.SelfUpdate = outcome;
             Say("self-update: " + outcome);
 

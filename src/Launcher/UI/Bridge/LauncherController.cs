@@ -670,8 +670,8 @@ namespace Launcher.UI.Bridge
                     }
                     else
                     {
-                        var langeng = (Config?.Config ?? SafeEmbedded()).Game.LangIni;
-                        result = LooseVerifier.Run(_paths, applied, index, vProgress, ct, langeng);
+                        var langIniName = (Config?.Config ?? SafeEmbedded()).Game.LangIni;
+                        result = LooseVerifier.Run(_paths, applied, index, vProgress, ct, langIniName);
                         _log.Info("verify: " + result.Summary());
                         foreach (var line in result.Lines) _log.Info(line);
                     }
@@ -802,16 +802,16 @@ namespace Launcher.UI.Bridge
             // Null, blank and mixed-case codes are normalised before validation, so "  ES " and
             // "es" are the same code.
             code = (code ?? string.Empty).Trim().ToLowerInvariant();
-            var cfg0 = Config?.Config ?? SafeEmbedded();
+            var cfg = Config?.Config ?? SafeEmbedded();
             // The code must be well formed and also have a channel in the effective config.
-            if (!LangIni.IsValidCode(code) || cfg0.ChannelFor(code, null) == null)
+            if (!LangIni.IsValidCode(code) || cfg.ChannelFor(code, null) == null)
             {
                 return Json(Refusal(Msg.LangInvalid("idioma no válido: " + code + " (válidos: " + string.Join(", ", Langs) + ")", code), null));
             }
 
             // Si falta la carpeta Translate del idioma, el juego arrancaría en inglés sin avisar: se comprueba
             // antes de escribir y se avisa al final.
-            var missingTr = MissingTranslateWarning(code, cfg0.Game.TranslateEnabled);
+            var missingTr = MissingTranslateWarning(code, cfg.Game.TranslateEnabled);
 
             // Compared case-insensitively against the stored value; a repeated click gives
             // reload=false.
@@ -825,20 +825,20 @@ namespace Launcher.UI.Bridge
             {
                 // A write failure is logged and reported in 'file' but does not undo the saved
                 // preference.
-                bool wroteFile = LangIni.WriteClientLanguage(_paths.LangIniFile(cfg0.Game.LangIni), code, cfg0.Game.TranslateEnabled);
-                wrote = cfg0.Game.LangIni + " Lang=" + LangIni.Normalize(code)
-                    + " Enable=" + (cfg0.Game.TranslateEnabled ? "1" : "0") + (wroteFile ? " escrito" : " sin cambios");
+                bool wroteFile = LangIni.WriteClientLanguage(_paths.LangIniFile(cfg.Game.LangIni), code, cfg.Game.TranslateEnabled);
+                wrote = cfg.Game.LangIni + " Lang=" + LangIni.Normalize(code)
+                    + " Enable=" + (cfg.Game.TranslateEnabled ? "1" : "0") + (wroteFile ? " escrito" : " sin cambios");
                 _log.Info(wrote);
             }
             catch (Exception ex)
             {
-                wrote = "no se pudo escribir " + cfg0.Game.LangIni + ": " + ex.Message;
+                wrote = "no se pudo escribir " + cfg.Game.LangIni + ": " + ex.Message;
                 _log.Warn(wrote);
             }
 
             // 2) Canal/manifiesto desde el launcher: si cambia el canal o la última sesión no dejó todo listo,
             //    se vuelve a comprobar contra el canal del idioma nuevo.
-            string fastChannel = cfg0.ChannelFor(code, Prefs.Channel);
+            string fastChannel = cfg.ChannelFor(code, Prefs.Channel);
             bool channelChanged = !string.Equals(_configuredRootInUse, fastChannel, StringComparison.OrdinalIgnoreCase);
             bool sessionReady = _last != null && (_last.State == SessionState.Ready || _last.State == SessionState.UpToDate);
             bool started = false;
@@ -863,7 +863,7 @@ namespace Launcher.UI.Bridge
 
             // 3) Aviso: si el juego está abierto, el cambio espera al reinicio del cliente.
             bool clientsOpen = changed
-                && GameLauncher.FindRunning(_paths.GameDir, cfg0.Game.Exe).Count > 0;
+                && GameLauncher.FindRunning(_paths.GameDir, cfg.Game.Exe).Count > 0;
             if (clientsOpen)
             {
                 var notice = Msg.LangRestart("el idioma se aplicará al reiniciar el cliente (el juego está abierto)");
