@@ -262,8 +262,7 @@ namespace Launcher.Core.Diag
         public static string HexOf(string s)
         {
             StringBuilder sb = new StringBuilder();
-            string x = s;
-            foreach (char c in x)
+            foreach (char c in s)
             {
                 if (sb.Length > 0)
                 {

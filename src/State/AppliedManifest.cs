@@ -49,9 +49,7 @@ namespace Launcher.Core.State
         {
             lock (_gate)
             {
-                ManifestEntry found;
-                if (_entries.TryGetValue(key, out found)) { entry = found; return true; }
-                entry = null; return false;
+                return _entries.TryGetValue(key, out entry);
             }
         }
 

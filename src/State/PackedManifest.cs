@@ -36,10 +36,7 @@ namespace Launcher.Core.State
 
         public bool TryGet(string key, out ManifestEntry entry)
         {
-            ManifestEntry found;
-            if (_entries.TryGetValue(key, out found)) { entry = found; return true; }
-            entry = null;
-            return false;
+            return _entries.TryGetValue(key, out entry);
         }
 
         public Dictionary<string, ManifestEntry> Snapshot()

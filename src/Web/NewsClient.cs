@@ -73,7 +73,7 @@ namespace Launcher.Core.Web
                     }
                     r.Error = "news.json no disponible (" + uri.Host + ")";
                 }
-                catch (OperationCanceledException ex) when (ct.IsCancellationRequested) { r.Error = "cancelado"; if (log != null) log.Info("news: cancelado"); return r; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { r.Error = "cancelado"; if (log != null) log.Info("news: cancelado"); return r; }
                 catch (Exception ex) { r.Error = ex.Message; }
                 if (log != null) log.Info("news: remoto falló (" + r.Error + "); se intenta la caché");
             }

@@ -54,11 +54,8 @@ namespace Launcher.UI
             // runs.
             StartupNotes = WebView2LoaderRepair.Ensure(GameDir).ToString();
 
-            // wvReason is discarded; the probe is repeated below only to capture the failure text
-            // for the log.
-            string version = options.ForceFallback ? null : TryGetWebView2Version(out string wvReason);
             string wvFailReason = null;
-            if (version == null && !options.ForceFallback) TryGetWebView2Version(out wvFailReason); // para el log
+            string version = options.ForceFallback ? null : TryGetWebView2Version(out wvFailReason);
 
             if (version != null)
                 Application.Run(new MainForm(options, version));

@@ -97,7 +97,7 @@ namespace Launcher.UI.Bridge
 
         public SessionState State { get; private set; }
         public string StateDetail { get; private set; }
-        public Launcher.Core.Lang.UiText StateDetailText { get; private set; }
+        public UiText StateDetailText { get; private set; }
         public bool IsRunning
         {
             // A session counts as running only while its task exists and has not completed; Verify
@@ -129,18 +129,18 @@ namespace Launcher.UI.Bridge
 
         // ---------- Eventos (siempre a la UI) ----------
         public event Action<object> Message;
-        public event Action<SessionState, Launcher.Core.Lang.UiText, bool, bool> StateChanged;
+        public event Action<SessionState, UiText, bool, bool> StateChanged;
         public event Action<UpdateProgress> ProgressChanged;
-        public event Action<string, Launcher.Core.Lang.UiText, bool> ErrorRaised;
+        public event Action<string, UiText, bool> ErrorRaised;
         public event Action InfoChanged;
         public event Action<int, bool, int> GameLaunched;       // (pid, keepOpen, clientes ya abiertos)
         public event Action<string> LogLine;
         public event Action<NewsResult> NewsChanged;
         public event Action<ServerStatus> StatusChanged;
         public event Action<string> UiLangChanged;
-        public event Action<VerifyResult, Launcher.Core.Lang.UiText> VerifyFinished; // resultado e i18n del error
-        public event Action<string, Launcher.Core.Lang.UiText> NoticeRaised;   // (código, i18n)
-        public event Action<Launcher.Core.Lang.UiText> RestartPending;         // la UI cierra la ventana
+        public event Action<VerifyResult, UiText> VerifyFinished; // resultado e i18n del error
+        public event Action<string, UiText> NoticeRaised;   // (código, i18n)
+        public event Action<UiText> RestartPending;         // la UI cierra la ventana
 
         /// <summary>
         /// Self-test only updates when SelfTestPlay is also set, and Demo never updates.
@@ -154,7 +154,7 @@ namespace Launcher.UI.Bridge
         }
         /// <summary>Aviso no bloqueante de la autoactualización (se pinta en la barra de estado).</summary>
         public string SelfUpdateNotice { get; private set; }
-        public Launcher.Core.Lang.UiText SelfUpdateNoticeText { get; private set; }
+        public UiText SelfUpdateNoticeText { get; private set; }
         /// <summary>Pedir las noticias y el estado del servidor por Internet. El autotest simple sale de
         /// espaldas a la red por completo: ni pedidos, ni caché escrita, ni noticias, ni estado.</summary>
         public bool AllowWebData
@@ -218,7 +218,7 @@ namespace Launcher.UI.Bridge
         {
             if (!AllowUpdate)
             {
-                PostError("selftest", Launcher.Core.Lang.UiText.Raw("el autotest simple no actualiza"), false);
+                PostError("selftest", UiText.Raw("el autotest simple no actualiza"), false);
                 return false;
             }
             // Returning false while running lets callers tell a refused start from a started one
@@ -365,7 +365,7 @@ namespace Launcher.UI.Bridge
             // Falls back to a raw text built from the plain notice, so the UI always has a UiText
             // when a notice exists.
             SelfUpdateNoticeText = r.SelfUpdateNoticeText
-                ?? (r.SelfUpdateNotice != null ? Launcher.Core.Lang.UiText.Raw(r.SelfUpdateNotice) : null);
+                ?? (r.SelfUpdateNotice != null ? UiText.Raw(r.SelfUpdateNotice) : null);
 
             Post(BuildInfo("info"));
             if (InfoChanged != null) InfoChanged();
@@ -374,7 +374,7 @@ namespace Launcher.UI.Bridge
             if (r.State == SessionState.Error || r.State == SessionState.IntegrityFailed
                 || r.State == SessionState.Maintenance || r.State == SessionState.UpdateRequired)
             {
-                PostError(r.ErrorCode.ToString(), r.ErrorText ?? Launcher.Core.Lang.UiText.Raw(r.Error ?? r.State.ToString()), r.CanRetry);
+                PostError(r.ErrorCode.ToString(), r.ErrorText ?? UiText.Raw(r.Error ?? r.State.ToString()), r.CanRetry);
                 // Antes de pedir VolverAComprobar (que el juego vuelve a reventar), mira quién retiene el
                 // archivo: si son solo restos del propio juego (su popup Update/Error), los cierra y reanuda
                 // solo. Evita el bucle error→reintento→popup que dejó el servidor sin abrir.
@@ -410,7 +410,7 @@ namespace Launcher.UI.Bridge
             if (r.SelfUpdateNotice != null)
             {
                 _log.Warn("self-update aviso: " + r.SelfUpdateNotice);
-                var noticeText = SelfUpdateNoticeText ?? Launcher.Core.Lang.UiText.Raw(r.SelfUpdateNotice);
+                var noticeText = SelfUpdateNoticeText ?? UiText.Raw(r.SelfUpdateNotice);
                 Post(new { type = "notice", code = "selfUpdate", message = r.SelfUpdateNotice, key = noticeText.Key, args = noticeText.Args });
                 NoticeRaised?.Invoke("selfUpdate", noticeText);
             }
@@ -528,7 +528,7 @@ namespace Launcher.UI.Bridge
             return true;
         }
 
-        private void SetState(SessionState s, Launcher.Core.Lang.UiText detail)
+        private void SetState(SessionState s, UiText detail)
         {
             State = s;
             StateDetail = detail == null ? null : detail.Text;
@@ -550,7 +550,7 @@ namespace Launcher.UI.Bridge
             if (StateChanged != null) StateChanged(s, detail, retryable, IsRunning);
         }
 
-        private void PostError(string code, Launcher.Core.Lang.UiText message, bool canRetry)
+        private void PostError(string code, UiText message, bool canRetry)
         {
             // The same error goes to the page (JSON message) and to native subscribers.
             Post(new { type = "error", code = code, message = message.Text, key = message.Key, args = message.Args, canRetry = canRetry });
@@ -559,7 +559,7 @@ namespace Launcher.UI.Bridge
 
         /// <summary>Rechazo controlado: ok:false, el texto en error y el i18n en key/args; code opcional,
         /// corto y estable.</summary>
-        private static object Refusal(Launcher.Core.Lang.UiText text, string code = null)
+        private static object Refusal(UiText text, string code = null)
         {
             // ok:false always travels with the plain text and its i18n key and args, so the page
             // can show a message in either form.
@@ -640,7 +640,7 @@ namespace Launcher.UI.Bridge
             {
                 VerifyResult result = null;
                 PackedVerifyResult packedResult = null;
-                Launcher.Core.Lang.UiText error = null;
+                UiText error = null;
                 try
                 {
                     var applied = AppliedManifest.Load(_paths, _log);
@@ -706,12 +706,11 @@ namespace Launcher.UI.Bridge
                         if (packedResult != null)
                             foreach (var k in packedResult.RepairKeys) repairKeys.Add(k);
                         // Example: 120 loose and 30 packed entries checked gives checked_ = 150.
-                        int frTotal = (result?.Checked ?? 0) + (packedResult?.Checked ?? 0);
                         Post(new
                         {
                             type = "verify",
                             ok = false,
-                            checked_ = frTotal,
+                            checked_ = (result?.Checked ?? 0) + (packedResult?.Checked ?? 0),
                             repair = repairKeys.Count,
                             summary = (result != null ? result.Summary() : "sin sueltos que verificar") + packedSummary,
                             unrepairable = (result != null && result.HasUnrepairable) || packedDead,
@@ -754,7 +753,7 @@ namespace Launcher.UI.Bridge
             return true;
         }
 
-        private static Launcher.Core.Lang.UiText VerifyDetail(VerifyResult loose, PackedVerifyResult packed, string packedSummary, Launcher.Core.Lang.UiText error, bool pkgBad)
+        private static UiText VerifyDetail(VerifyResult loose, PackedVerifyResult packed, string packedSummary, UiText error, bool pkgBad)
         {
             // With neither layer run, only the error (possibly null) is shown.
             if (loose == null && packed == null) return error;
@@ -888,7 +887,7 @@ namespace Launcher.UI.Bridge
         /// sin avisar. Si también falta la referencia inglesa, el overlay no tiene con qué traducir.
         /// null si está todo.
         /// </summary>
-        private Launcher.Core.Lang.UiText MissingTranslateWarning(string code, bool translateEnabled)
+        private UiText MissingTranslateWarning(string code, bool translateEnabled)
         {
             IReadOnlyList<string> missing = IntegrityCheck.MissingTranslateFolders(_paths, code, translateEnabled);
             if (missing.Count == 0)
@@ -1192,14 +1191,13 @@ namespace Launcher.UI.Bridge
             catch (ArgumentException ex)
             {
                 // Si se conoce la clave rechazada, se usa su texto i18n; si no, el mensaje original.
-                Launcher.Core.Lang.UiText text = null;
+                UiText text = null;
                 object v;
                 // ParamName is taken as the rejected setting's key; when it is not among the sent
                 // values, the exception text is used instead.
                 if (ex.ParamName != null && attempted != null && attempted.TryGetValue(ex.ParamName, out v))
                 {
-                    string nice;
-                    ClientSettings.TryNormalizeText(ex.ParamName, v, out nice, out text);
+                    ClientSettings.TryNormalizeText(ex.ParamName, v, out _, out text);
                 }
                 return Json(Refusal(text ?? Msg.Generic(ex.Message), "invalid"));
             }
@@ -1244,9 +1242,8 @@ namespace Launcher.UI.Bridge
             // Solo --server=<Nombre> del propio launcher (validado) puede sustituirla.
             if (!string.IsNullOrEmpty(_options.Server))
             {
-                string into;
                 // An invalid --server is ignored silently and the config server is used.
-                if (ConnectIni.IsValidServer(_options.Server, out into))
+                if (ConnectIni.IsValidServer(_options.Server, out _))
                     server = _options.Server;
             }
             if (!ConnectIni.IsValidServer(server, out var serverError))
@@ -1338,7 +1335,7 @@ namespace Launcher.UI.Bridge
                         _launching = false;
                         _log.Error("play: " + ex.Kind, ex);
                         // El texto i18n va en key/args; el original queda en el log y el code es corto.
-                        PostError("launch_" + ex.Kind, ex.Text ?? Launcher.Core.Lang.UiText.Raw(ex.Message), ex.Kind != GameLaunchErrorKind.ExeNotFound);
+                        PostError("launch_" + ex.Kind, ex.Text ?? UiText.Raw(ex.Message), ex.Kind != GameLaunchErrorKind.ExeNotFound);
                     });
                 }
                 catch (Exception ex)
@@ -1458,11 +1455,11 @@ namespace Launcher.UI.Bridge
         /// Aviso de que la carpeta Translate del idioma elegido falta o está vacía, para la info de la UI.
         /// null si está todo o si no se pudo comprobar.
         /// </summary>
-        private object LangMissingInfo(Launcher.Core.Config.LauncherConfig cfg, string lang)
+        private object LangMissingInfo(LauncherConfig cfg, string lang)
         {
             if (lang == null)
                 return null;
-            Launcher.Core.Lang.UiText warning;
+            UiText warning;
             // A failed folder check only drops the warning from the info; it never breaks
             // BuildInfo.
             try { warning = MissingTranslateWarning(lang, cfg.Game.TranslateEnabled); }
@@ -1489,7 +1486,7 @@ namespace Launcher.UI.Bridge
                 name = "Northgate Launcher",
                 version = ConfigLoadResult.LauncherVersion,
                 infoVersion = ConfigLoadResult.LauncherVersion,
-                os = Launcher.Core.Diag.Diagnostics.OsDescription(),
+                os = Diagnostics.OsDescription(),
                 osMajor = Environment.OSVersion.Version.Major,
                 is64 = Environment.Is64BitProcess,
                 webview2 = wv2,
