@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Launcher.Core.Config
 {
     /// <summary>
-    /// The shape of the config that comes from the server (launcher_config.json).
+    /// The shape of the config that comes from the server (launcher.json).
     /// Kept as a plain data class so it is easy to parse / validate.
     /// </summary>
     public sealed class LauncherConfig
@@ -36,7 +36,7 @@ namespace Launcher.Core.Config
         /// <param name="lang">gfj / gfr / gfk / ...</param>
         /// <param name="pinnedChannel">
         /// The pinned channel value from the launcher's on-disk
-        /// <see cref="LauncherPreferences"/>. Null / empty means
+        /// <see cref="State.LauncherPrefs"/>. Null / empty means
         /// "follow the global channel for this language".
         /// </param>
         /// <returns>Null if <paramref name="lang"/> isn't a supported translation.</returns>

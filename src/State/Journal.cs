@@ -19,7 +19,7 @@ namespace Launcher.Core.State
     }
 
     /// <summary>
-    /// **Journal trifásico** (`applied.journal`): `BEGIN path CRC` → escritura
+    /// **Journal trifásico** (`state/journal.log`): `BEGIN path CRC` → escritura
     /// atómica → `COMMIT path`.
     ///
     /// Recuperación al arrancar: hay un `BEGIN` sin `COMMIT` coincidente ⇒ la ronda se

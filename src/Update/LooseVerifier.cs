@@ -84,7 +84,7 @@ namespace Launcher.Core.Update
         }
     }
 
-    /// <summary>Comprueba en solo lectura los ficheros del disco contra applied.json.
+    /// <summary>Comprueba en solo lectura los ficheros del disco contra applied_manifest.txt.
     /// Lo que falta en disco pero está en el paquete con el tamaño y CRC del canal se
     /// da por bueno; un suelto que difiere de la copia del paquete se anota como tapado.
     /// Con un lector de paquete se contrastan además las entradas encontradas en él.</summary>

@@ -412,8 +412,8 @@ namespace Launcher.Core.Update
 
             // Un registro cuyo contenedor pasa del número de filas de pkg.sp lo descarta el cliente.
             int permRows = 0;
-            // If pkg.sp cannot be read, permRows stays at 0. The container-limit check at line 390
-            // is then skipped, not applied to every row.
+            // If pkg.sp cannot be read, permRows stays at 0. The container-limit check below is
+            // then skipped, not applied to every row.
             try { permRows = PkgSp.Load(Path.Combine(gameDir, "pkg.sp")).Count; }
             catch (Exception ex) { Add(result, "pkg.sp ilegible: " + ex.Message + " (no se puede saber qué entradas serviría el cliente)"); }
 

@@ -13,7 +13,7 @@ namespace Launcher.Core.Update
         public string ExePath { get; set; }
         /// <summary>Permitir el cutover del ejecutable del lanzador.</summary>
         public bool AllowExe { get; set; } = true;
-        /// <summary>Permitir el cutover de la DINPUT8.dll.</summary>
+        /// <summary>Permitir el cutover de WebView2Loader.dll.</summary>
         public bool AllowLoader { get; set; } = true;
         /// <summary>Sin re-armado tras el cutover.</summary>
         public bool NoReborn { get; set; }
